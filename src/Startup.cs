@@ -1,5 +1,4 @@
 using AutoMapper;
-using HydraAgent;
 using HydraShared;
 using HydraShared.Entities;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;

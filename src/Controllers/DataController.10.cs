@@ -1,3 +1,4 @@
+using ResourceType = HydraShared.Entities.ResourceType;
 using Azure.Core;
 using HydraShared;
 using HydraShared.Entities;

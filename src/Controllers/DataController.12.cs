@@ -51,7 +51,7 @@ public partial class DataController : ControllerBase
     /// any failure yields 400 with the exception message as the body.
     /// </summary>
     [HttpGet("Restart"), HttpOptions("Restart")]
-    public async Task<bool> Restart()
+    public async Task<bool> RestartWebApp()
     {
         var user = await WebAuthenticationHelper.GetCurrentUserAsync(this._httpContext, this._graphServiceClient);
         if (user.IsFullAdmin == false)
@@ -192,7 +192,7 @@ public partial class DataController : ControllerBase
     /// cloud choice and subscription lookup as Restart.
     /// </summary>
     [HttpGet("Update"), HttpOptions("Update")]
-    public async Task<bool> Update()
+    public async Task<bool> UpdateWebApp()
     {
         
         var user = await WebAuthenticationHelper.GetCurrentUserAsync(this._httpContext, this._graphServiceClient);

@@ -19,7 +19,6 @@ using Microsoft.Identity.Abstractions;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Web;
 using Portal.Models;
-using static Azure.ResourceManager.Resources.Models.ResourceManagementPrivateLinkFilterOptions;
 using static Portal.Models.WebAuthenticationHelper;
 
 namespace Portal.Controllers

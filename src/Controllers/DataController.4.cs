@@ -1,9 +1,7 @@
-using Azure.Core;
 using AutoMapper;
-using HydraAgent;
 using HydraShared;
 using HydraShared.Entities;
-using HydraShared.Tools;
+using static HydraShared.Tools;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;

@@ -1,7 +1,6 @@
 using AutoMapper;
 using HydraShared;
 using HydraShared.Entities;
-using HydraShared.Tools;
 using HydraShared.V2;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

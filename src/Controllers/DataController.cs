@@ -6,8 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using AutoMapper.Configuration.Conventions;
-using HydraAgent.Models;
-using HydraAgent.Models.Context;
 using HydraShared.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -22,7 +20,6 @@ using Azure.Identity;
 using Azure.Security.KeyVault.Secrets;
 using HydraShared.V2;
 using Azure.ResourceManager;
-using Azure.ResourceManager.AppService;
 using Microsoft.AspNetCore.Hosting.Server;
 using Websockets;
 using Microsoft.AspNetCore.Authentication;
@@ -106,7 +103,7 @@ namespace Portal.Controllers
         [Route("wingetpackages")]
         public async Task<IEnumerable<Winget.WinGetAppType.App>> Wngetpackages()
         {
-            return WinGetAdmin.GetWinGetPackages();
+            return await Winget.GetWinGetPackages();
         }
 
         [HttpGet]
@@ -441,7 +438,7 @@ namespace Portal.Controllers
 
                 using (WebClient client = new WebClient())
                 {
-                    var source = client.DownloadString("https://updates.example/deployment/version.json");
+                    var source = client.DownloadString(Environment.GetEnvironmentVariable("config:UpdateFeedUri") ?? "https://updates.example/deployment/version.json");
                     EngineUpdate engineUpdate = JsonConvert.DeserializeObject<EngineUpdate>(source);
                     engineUpdate.RunningVersion = currentVersion?.ToString();
                     string[] currentVersions = engineUpdate.CurrentVersion.Split(".");

@@ -1,7 +1,8 @@
+using Action = HydraShared.Entities.Action;
 using HydraShared;
 using HydraShared.Entities;
 using static HydraShared.ResourceGraphClass;
-using HydraShared.Tools;
+using static HydraShared.Tools;
 using HydraShared.V2;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

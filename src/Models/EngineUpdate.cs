@@ -1,4 +1,3 @@
-using HydraAgent;
 
 namespace Portal.Models
 {

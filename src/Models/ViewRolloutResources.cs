@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using HydraAgent;
 using HydraShared;
 
 namespace Portal.Models

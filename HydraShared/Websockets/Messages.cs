@@ -1,0 +1,71 @@
+namespace Websockets
+{
+    /// <summary>
+    /// One message between the portal and an agent. Content carries the command's argument or
+    /// answer as text.
+    /// </summary>
+    public class Communication
+    {
+        public Guid Id { get; set; }
+        public CommunicationType Type { get; set; }
+        public string Content { get; set; }
+    }
+
+    public enum CommunicationType
+    {
+        RequestReply,
+        Information,
+        InfrastructureInformation,
+        EndpointInformation,
+        Activity,
+        GetProcesses,
+        GetProcess,
+        GetProcessRequest_16,
+        Command,
+        AgentCommandGetProcesses,
+        KillProcessById,
+        ProcessKill,
+        SendProcessKill,
+        Restart,
+        Shutdown,
+        RemoveAppRegistration,
+        UpdateScript,
+        RestartServiceIntuneManagementExtension,
+        SyncWithIntune,
+        GetLocalataandExternalIp,
+        UpdateHydraAgent,
+        UpdateSecret
+    }
+
+    /// <summary>
+    /// An agent's answer. A missing or failed answer has Success false and says why in Message.
+    /// </summary>
+    public class Result
+    {
+        public bool Success { get; set; }
+        public string ResultString { get; set; }
+        public string Message { get; set; }
+
+        public Result()
+        {
+        }
+
+        public Result(bool success, string resultString, string message)
+        {
+            Success = success;
+            ResultString = resultString;
+            Message = message;
+        }
+    }
+
+    /// <summary>Live load figures of a host, as its agent reports them.</summary>
+    public class DeviceInformation
+    {
+        public float MemoryFree { get; set; }
+        public float MemoryUsage { get; set; }
+        public float DiskQueueLength { get; set; }
+        public float ProcessorQueueLength { get; set; }
+        public float ProcessorUsage { get; set; }
+        public float UserInputDelay { get; set; }
+    }
+}
