@@ -220,6 +220,7 @@ namespace Portal
 
             //setup the websockets for general notifications
             app.MapWebSocketManager("/ws", handler: serviceProvider.GetService<NotificationsMessageHandler>());
+            WebSocketDataHandler.ScriptLookup = ScriptSockets.GetScript;
             app.MapWebSocketManager("/wsx", handler: serviceProvider.GetService<WebSocketDataHandler>());
 
             // Sessions must come before authentication, because the token events clear the

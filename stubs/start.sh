@@ -5,7 +5,7 @@
 # Overrides: PORTAL_PORT (5001), CLOUD_PORT (5443), RUN_DIR (.run/exchange), NO_BUILD=1.
 set -euo pipefail
 repo="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
-if [ -z "${SSL_CERT_FILE:-}" ]; then exec bash "$repo/stubs/trust.sh" bash "$0" "$@"; fi
+if [ -z "${Kestrel__Certificates__Default__Path:-}" ]; then exec bash "$repo/stubs/trust.sh" bash "$0" "$@"; fi
 
 portal_port="${PORTAL_PORT:-5001}"
 cloud_port="${CLOUD_PORT:-5443}"
@@ -18,9 +18,10 @@ mkdir -p "$run_dir"
 [ -n "${NO_BUILD:-}" ] || dotnet build "$repo/Portal.sln" -v q -nologo >/dev/null
 trap 'kill $(jobs -p) 2>/dev/null; wait' EXIT INT TERM
 
+# Waits until the command succeeds (two minutes at most).
 wait_for() {
   for _ in $(seq 1 120); do
-    if curl -s -o /dev/null "$1"; then return 0; fi
+    if eval "$1"; then return 0; fi
     sleep 1
   done
   echo "$2 did not start" >&2
@@ -40,9 +41,11 @@ common=(
 )
 
 (cd "$repo/stubs/Cloud" && exec dotnet bin/Debug/net10.0/Cloud.dll --urls "$cloud") &
-wait_for "$cloud/$tenant/v2.0/.well-known/openid-configuration" "The Cloud stand-in"
+wait_for 'curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$cloud/$tenant/v2.0/.well-known/openid-configuration"' "The Cloud stand-in"
 
 (cd "$repo/stubs/Engine" && exec env "${common[@]}" dotnet bin/Debug/net10.0/Engine.dll) &
+# The portal loads the scenes at start, so the engine seeds the database first.
+wait_for 'grep -qs "Engine started" "$run_dir/WorkerEngine.log"' "The engine stand-in"
 
 (cd "$repo/src" && exec env "${common[@]}" \
   "AzureAd:TenantId=$tenant" \
@@ -56,7 +59,7 @@ wait_for "$cloud/$tenant/v2.0/.well-known/openid-configuration" "The Cloud stand
   "config:WinGetSourceUri=$cloud/winget" \
   ASPNETCORE_ENVIRONMENT=Development \
   dotnet bin/Debug/net10.0/Portal.dll --urls "$portal") &
-wait_for "$portal/Download/ThirdPartyNotice" "The portal"
+wait_for 'curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$portal/Download/ThirdPartyNotice"' "The portal"
 
 (cd "$repo/stubs/Agent" && exec env "${common[@]}" dotnet bin/Debug/net10.0/Agent.dll "wss://localhost:$portal_port") &
 

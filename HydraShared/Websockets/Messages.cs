@@ -58,6 +58,17 @@ namespace Websockets
         }
     }
 
+    /// <summary>
+    /// An agent's first message on /ws: the host it speaks for (a VM resource id or
+    /// "/endpoints/{guid}"), its version and the key of AuthenticationEngine.GetWebSocketKeyAsync.
+    /// </summary>
+    public class AgentHello
+    {
+        public string Id { get; set; }
+        public int Version { get; set; }
+        public string Key { get; set; }
+    }
+
     /// <summary>Live load figures of a host, as its agent reports them.</summary>
     public class DeviceInformation
     {

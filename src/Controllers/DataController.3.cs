@@ -82,9 +82,8 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
                         List<string> scriptToRun = new List<string>();
                         // The marker lines below are matched by exact, whole-line equality, so
                         // leading or trailing whitespace in the starter script stops the
-                        // substitution and the marker is copied through unchanged. The path is
-                        // built with backslashes, so it assumes a Windows host.
-                        var starterScriptFromFile = await System.IO.File.ReadAllLinesAsync(AppDomain.CurrentDomain.BaseDirectory + "\\Scripts\\SYDELIX-ScriptEngineStarter.ps1");
+                        // substitution and the marker is copied through unchanged.
+                        var starterScriptFromFile = await System.IO.File.ReadAllLinesAsync(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", "SYDELIX-ScriptEngineStarter.ps1"));
                         foreach (var scriptPart in starterScriptFromFile)
                         {
                             // This marker is replaced by the global variable assignments, so they

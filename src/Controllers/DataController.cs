@@ -376,7 +376,7 @@ namespace Portal.Controllers
             }
 
             await SceneAction(Guid.Empty, "providelogs");
-            string filePath = Config.LocalExchangePath + "\\WorkerEngine.log";
+            string filePath = Path.Combine(Config.LocalExchangePath, "WorkerEngine.log");
             Response.Headers.Add("Cache-Control", "no-store");
             Response.Headers.Add(
             "Content-Disposition", "attachment; filename=WorkerEngine.log");

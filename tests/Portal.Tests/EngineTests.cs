@@ -1,0 +1,236 @@
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Portal.Tests;
+
+/// <summary>
+/// Jobs that queue an action for the worker engine (the engine stand-in runs in the stack) and
+/// return its result (200) or its id (202) for Data/actions/{id} and Rest/actions/{id}.
+/// </summary>
+[Collection("Stack")]
+public class EngineTests
+{
+    const string Scene = "44444444-4444-4444-4444-444444444444";
+    const string Pooled = "66666666-6666-6666-6666-666666666601";
+    const string Avd0 = "77777777-7777-7777-7777-777777777701", Avd1 = "77777777-7777-7777-7777-777777777702", Pers0 = "77777777-7777-7777-7777-777777777703";
+    const string AdminSession = "cccccccc-0000-0000-0000-000000000001", HelpdeskSession = "cccccccc-0000-0000-0000-000000000002";
+
+    static async Task<(HttpStatusCode, string)> PostAsync(HttpClient client, string route, string body = "{}", bool async = false)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, route) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        if (async) request.Headers.Add("mode", "async");
+        var response = await client.SendAsync(request);
+        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Polls the action state route while it answers 202 (pending).</summary>
+    static async Task<(HttpStatusCode, string)> FinishedAsync(HttpClient client, string route)
+    {
+        for (var i = 0; ; i++)
+        {
+            var response = await client.GetAsync(route);
+            if (response.StatusCode != HttpStatusCode.Accepted || i == 40) return (response.StatusCode, await response.Content.ReadAsStringAsync());
+            await Task.Delay(250);
+        }
+    }
+
+    static async Task<(HttpStatusCode, string)> AsyncJobAsync(HttpClient client, string route, string body = "{}")
+    {
+        var (status, id) = await PostAsync(client, route, body, async: true);
+        Assert.Equal(HttpStatusCode.Accepted, status);
+        return await FinishedAsync(client, $"/Data/actions/{id}");
+    }
+
+    [Fact]
+    public async Task HostPoolJobsFinishAndSettingsAreReadBack()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal((HttpStatusCode.OK, "HostPoolAddHosts on hp-pooled: done"), await PostAsync(admin, $"/Data/hostpools/{Pooled}/addhosts"));
+        Assert.Equal((HttpStatusCode.OK, "HostPoolSubstituteHosts on hp-pooled: done"), await AsyncJobAsync(admin, $"/Data/hostpools/{Pooled}/replacehosts"));
+
+        Assert.Equal((HttpStatusCode.OK, "HostPoolSetAutoHealthSettings: Done"), await PostAsync(admin, $"/Data/hostpools/{Pooled}/autohealthsettings", "{\"Enabled\":true,\"MaxRepairs\":3}"));
+        var configuration = JsonNode.Parse(await admin.GetStringAsync($"/Data/hostpools/{Pooled}/configuration"))["Configuration"];
+        Assert.Equal(3, (int)configuration["AutoHealth"]["MaxRepairs"]);
+        Assert.Equal("Office", (string)configuration["DeploymentTags"]["AVD.PoolGroup"]);
+
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/hostpools/{Pooled}/explode")).Item1);
+        // The helpdesk holds SceneHelpdesk on the pool: past the Viewer gate, below Modifier.
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/hostpools/{Pooled}/addhosts")).Item1);
+    }
+
+    [Fact]
+    public async Task EverySessionHostActionFinishesAndDrainModeShows()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        var names = new[] { "deallocate", "hibernate", "hibernateonly", "start", "setschedules", "restart", "assignuser", "setnote", "logoff", "message",
+            "delete", "deletewithoutvm", "replacerecreate", "scriptorscriptcollection", "changevmsize", "changeosdisksize" };
+        var results = await Task.WhenAll(names.Select(name => AsyncJobAsync(admin, $"/Data/sessionhosts/{Avd0}/{name}")));
+        Assert.All(results, n => Assert.Equal(HttpStatusCode.OK, n.Item1));
+        Assert.All(results, n => Assert.EndsWith(" on vm-avd-0.contoso.example: done", n.Item2));
+
+        Assert.Equal((HttpStatusCode.OK, "DrainModeOn on vm-avd-1.contoso.example: done"), await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/disablelogon"));
+        Assert.False((bool)JsonNode.Parse(await admin.GetStringAsync($"/Data/sessionhosts/{Avd1}"))["Resource"]["Properties"]["AllowNewSession"]);
+        Assert.Equal((HttpStatusCode.OK, "DrainModeOff on vm-avd-1.contoso.example: done"), await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/enablelogon"));
+        Assert.True((bool)JsonNode.Parse(await admin.GetStringAsync($"/Data/sessionhosts/{Avd1}"))["Resource"]["Properties"]["AllowNewSession"]);
+
+        Assert.Equal((HttpStatusCode.OK, "SessionHostMulti on 2 session hosts (RestartSessionHost): done"),
+            await PostAsync(admin, "/Data/batch/sessionhosts/restart", $"{{\"Ids\":[\"{Avd0}\",\"{Avd1}\"]}}"));
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/sessionhosts/{Avd0}/explode")).Item1);
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, "/Data/batch/sessionhosts/explode", $"{{\"Ids\":[\"{Avd0}\"]}}")).Item1);
+    }
+
+    [Fact]
+    public async Task SessionHostActionsFollowTheRoleOnThePool()
+    {
+        // Helpdesk: SceneHelpdesk on hp-pooled (sessions only), HostPoolAdmin on hp-personal; guest: no role.
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(helpdesk, $"/Data/sessionhosts/{Avd1}/logoff")).Item1);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/sessionhosts/{Avd1}/restart")).Item1);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, "/Data/batch/sessionhosts/restart", $"{{\"Ids\":[\"{Avd1}\",\"{Pers0}\"]}}")).Item1);
+        Assert.Equal((HttpStatusCode.OK, "RestartSessionHost on vm-pers-0.contoso.example: done"), await PostAsync(helpdesk, $"/Data/sessionhosts/{Pers0}/restart"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/sessionhosts/{Pers0}/delete")).Item1);
+
+        var guest = await Stack.SignInAsync("guest@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(guest, $"/Data/sessionhosts/{Avd1}/logoff")).Item1);
+    }
+
+    [Fact]
+    public async Task UserSessionJobsFinish()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        foreach (var (name, type) in new[] { ("disconnect", "DisconnectUserSession"), ("logoff", "LogOffUserSession"), ("message", "MessageUserSession") })
+        {
+            Assert.Equal((HttpStatusCode.OK, $"{type} on vm-avd-0.contoso.example/usersessions/1: done"), await PostAsync(admin, $"/Data/usersessions/{AdminSession}/{name}"));
+        }
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/deletefslogixprofiles", $"[{{\"SessionId\":\"{HelpdeskSession}\"}}]")).Item1);
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/usersessions/{AdminSession}/explode")).Item1);
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(helpdesk, $"/Data/usersessions/{HelpdeskSession}/disconnect")).Item1);
+        var guest = await Stack.SignInAsync("guest@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(guest, $"/Data/usersessions/{HelpdeskSession}/disconnect")).Item1);
+    }
+
+    [Fact]
+    public async Task SceneJobsFinishAndTheLogHoldsProvideLogs()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        foreach (var (name, type) in new[] { ("testserviceprincipal", "SceneTestServicePrincipal"), ("setallscenes", "SceneSetAllScenes"),
+            ("scenestorerolebasedaccesses", "SceneStoreRoleBasedAccesses"), ("providelogs", "HostRequestZipProvideLogs"), ("securityupdate", "SecurityUpdate") })
+        {
+            Assert.Equal((HttpStatusCode.OK, $"{type} on Contoso: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/{name}"));
+        }
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/scenes/{Scene}/explode")).Item1);
+        Assert.Contains("HostRequestZipProvideLogs on all: done", await admin.GetStringAsync("/Data/engine/downloadlogfile"));
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scenes/{Scene}/testserviceprincipal")).Item1);
+    }
+
+    [Fact]
+    public async Task ImageJobsFinish()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        var definition = "{\"TemplateId\":\"12121212-0000-0000-0000-000000000001\",\"TemplateName\":\"Golden\",\"ServiceDomainPwEncrypted\":\"pw\","
+            + "\"VmResourceId\":\"/subscriptions/33333333-3333-3333-3333-333333333333/resourceGroups/rg-avd/providers/Microsoft.Compute/virtualMachines/vm-avd-0\"}";
+        Assert.Equal((HttpStatusCode.OK, "ActionLockScene on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/createimage", definition));
+        Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImage on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/storageimagedefinition", definition));
+        Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImage on vm-avd-0: done"), await AsyncJobAsync(admin, $"/Data/scenes/{Scene}/runstorageimagedefinition", definition));
+        Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImageDelete on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/deletestorageimagedefinition", definition));
+
+    }
+
+    [Fact]
+    public async Task ShareAutomationIsStoredAndDeletedByTheEngine()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        var share = "/subscriptions/33333333-3333-3333-3333-333333333333/resourceGroups/rg-avd/providers/Microsoft.Storage/storageAccounts/stavdprofiles/fileServices/default/shares/profiles";
+        var route = $"/Data/AzResourceAutomation/scene/{Scene}/type/StorageAccountFileShare/resourceId64/{Convert.ToBase64String(Encoding.UTF8.GetBytes(share)).TrimEnd('=')}";
+
+        Assert.Equal((HttpStatusCode.OK, "SceneResourceSave on stavdprofiles/profiles: done"), await PostAsync(admin, route, "{\"Enabled\":true,\"ConfigurationJson\":\"{\\\"QuotaGb\\\":100}\"}"));
+        var stored = JsonNode.Parse(await admin.GetStringAsync(route));
+        Assert.Equal("{\"QuotaGb\":100}", (string)stored["ConfigurationJson"]);
+        Assert.Equal(share, (string)stored["ResourceId"]);
+
+        Assert.Equal((HttpStatusCode.OK, "ConfigurationShareDelete on stavdprofiles/profiles: done"), await PostAsync(admin, route + "/delete"));
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync(route)).StatusCode);
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, route)).Item1);
+    }
+
+    [Fact]
+    public async Task ScriptSyncsFinishForOwnersOnly()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal((HttpStatusCode.OK, "ScriptSync on all: done"), await PostAsync(admin, $"/Data/scripts/{Guid.Empty}/sync"));
+        Assert.Equal((HttpStatusCode.OK, "RunnerScriptCollectionSync on all: done"), await PostAsync(admin, $"/Data/scriptcollections/{Guid.Empty}/sync"));
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scripts/{Guid.Empty}/sync")).Item1);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scriptcollections/{Guid.Empty}/sync")).Item1);
+    }
+
+    [Fact]
+    public async Task ActionsAreListedReadByTheirCreatorAndCancelled()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        var (_, id) = await PostAsync(admin, $"/Data/hostpools/{Pooled}/addhosts", async: true);
+        Assert.Equal((HttpStatusCode.OK, "HostPoolAddHosts on hp-pooled: done"), await FinishedAsync(admin, $"/Data/actions/{id}"));
+        Assert.Contains(JsonNode.Parse(await admin.GetStringAsync("/Data/actions?filterActions=HostPoolAddHosts")).AsArray(), n => (string)n["Id"] == id);
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Forbidden, (await helpdesk.GetAsync($"/Data/actions/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Data/actions/{Guid.NewGuid()}")).StatusCode);
+
+        Assert.Equal("Cancellation requested", await admin.GetStringAsync($"/Data/actions/{id}/cancel"));
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/Data/actions/{id}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task EngineFlagsAreLoggedAndSecurityCheckIsDueOnce()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal("true", await admin.GetStringAsync("/Data/engine/restart"));
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.GetAsync("/Data/engine/update")).StatusCode);
+        var log = "";
+        for (var i = 0; i < 20 && !log.Contains("requested by admin@contoso.example"); i++)
+        {
+            await Task.Delay(250);
+            log = await admin.GetStringAsync("/Data/engine/downloadlogfile");
+        }
+        Assert.Contains("Restart/update of the engine requested by admin@contoso.example: noted", log);
+
+        // Only the instance with Hydra-Index 0 runs the check, once until the flag file is 46 hours old.
+        var first = (string)JsonNode.Parse(File.ReadAllText(Path.Combine(Stack.Repo, "stubs/Cloud/cloud.json")))["secrets"]["Hydra-Index"] == "0";
+        Assert.Equal(first ? "true" : "false", await admin.GetStringAsync("/Data/checkSecurity"));
+        Assert.Equal("false", await admin.GetStringAsync("/Data/checkSecurity"));
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await helpdesk.GetAsync("/Data/engine/restart")).StatusCode);
+        Assert.Equal("false", await helpdesk.GetStringAsync("/Data/checkSecurity"));
+    }
+
+    [Fact]
+    public async Task RestJobsAreReportedByRestActions()
+    {
+        var client = Stack.Anonymous();
+        client.DefaultRequestHeaders.Add("ApiKey", "rest-key-standin");
+        foreach (var (method, route, result) in new[]
+        {
+            (HttpMethod.Get, $"/Rest/sessionhosts/{Avd1}/delete", "DeleteSessionHost on vm-avd-1.contoso.example: done"),
+            (HttpMethod.Post, $"/Rest/sessionhosts/{Avd1}/resize", "SessionHostResize on vm-avd-1.contoso.example: done"),
+            (HttpMethod.Post, $"/Rest/sessionhosts/{Avd1}/scriptorscriptcollection", "ApplyScriptOrCollection on vm-avd-1.contoso.example: done"),
+            (HttpMethod.Post, $"/Rest/hostpools/{Pooled}/addhostspartial", "AddSessionHostsPartial on hp-pooled: done")
+        })
+        {
+            var response = await client.SendAsync(new HttpRequestMessage(method, route) { Content = new StringContent("{}") });
+            Assert.Equal(HttpStatusCode.Accepted, response.StatusCode);
+            Assert.Equal((HttpStatusCode.OK, result), await FinishedAsync(client, $"/Rest/actions/{await response.Content.ReadAsStringAsync()}"));
+        }
+        Assert.Equal(HttpStatusCode.NotImplemented, (await client.GetAsync($"/Rest/sessionhosts/{Avd1}/explode")).StatusCode);
+    }
+}

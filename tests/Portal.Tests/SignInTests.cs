@@ -1,0 +1,88 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace Portal.Tests;
+
+[Collection("Stack")]
+public class SignInTests
+{
+    [Fact]
+    public async Task AdminSignsInAndLandsOnTheAppShell()
+    {
+        var client = Stack.Anonymous();
+        var (response, target) = await Stack.SignInResponseAsync(client, "admin@contoso.example");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var shell = await client.GetAsync(target);
+        Assert.Equal(HttpStatusCode.OK, shell.StatusCode);
+        Assert.Contains("<title>Portal</title>", await shell.Content.ReadAsStringAsync());
+
+        // An unknown client-side page falls back to the shell; Pages hands on to the app.
+        Assert.Contains("<title>Portal</title>", await client.GetStringAsync("/app/pages/hostpools"));
+        Assert.Equal("/App", (await client.GetAsync("/Pages/anything")).Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task UserWithoutRoleIsSentToAccessDenied()
+    {
+        var client = await Stack.SignInAsync("guest@contoso.example");
+        var response = await client.GetAsync("/");
+        Assert.Equal("/Account/AccessDenied", response.Headers.Location.ToString());
+        Assert.Contains("Access denied", await client.GetStringAsync("/Account/AccessDenied"));
+    }
+
+    [Fact]
+    public async Task DataUserShowsAdminFlagGroupsAndRoles()
+    {
+        var admin = JsonNode.Parse(await (await Stack.SignInAsync("admin@contoso.example")).GetStringAsync("/Data/user"));
+        Assert.True((bool)admin["IsFullAdmin"]);
+        Assert.Contains("99999999-0000-0000-0000-000000000001", admin["Groups"].ToJsonString());
+
+        var helpdesk = JsonNode.Parse(await (await Stack.SignInAsync("helpdesk@contoso.example")).GetStringAsync("/Data/user"));
+        Assert.False((bool)helpdesk["IsFullAdmin"]);
+        Assert.True((bool)helpdesk["IsAuthenticated"]);
+        Assert.NotEmpty(helpdesk["Roles"].AsArray());
+    }
+
+    [Fact]
+    public async Task DebugAuthPrintsTheGraphUserAndOrganization()
+    {
+        var text = await (await Stack.SignInAsync("admin@contoso.example")).GetStringAsync("/Debug/auth");
+        Assert.Contains("Ada", text);
+        Assert.Contains("Contoso Stand-in", text);
+    }
+
+    [Fact]
+    public async Task SignOutEndsSignedOut()
+    {
+        var client = await Stack.SignInAsync("admin@contoso.example");
+        var response = await client.GetAsync("/Account/SignOut");
+        // Follow the sign-out through the identity service back to the portal.
+        while (response.StatusCode == HttpStatusCode.Redirect && !response.Headers.Location.ToString().EndsWith("/Account/SignedOut"))
+        {
+            var next = new Uri(response.RequestMessage.RequestUri, response.Headers.Location);
+            response = await client.GetAsync(next);
+        }
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        var after = await client.GetAsync("/Data/user");
+        Assert.Equal(HttpStatusCode.Redirect, after.StatusCode);
+        Assert.StartsWith(Stack.Cloud, after.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task DownloadsNeedNoSignIn()
+    {
+        var client = Stack.Anonymous();
+        Assert.Equal("application/zip", (await client.GetAsync("/Download/HydraAgent")).Content.Headers.ContentType.MediaType);
+        Assert.Contains("Third party notices", await client.GetStringAsync("/Download/ThirdPartyNotice"));
+        Assert.Equal("image/png", (await client.GetAsync("/Download/HydraMessageLogo.png")).Content.Headers.ContentType.MediaType);
+    }
+
+    [Fact]
+    public async Task ShadowServesTheBrowserHelperAndTheSessionFile()
+    {
+        var client = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal("application/x-zip-compressed", (await client.GetAsync("/Data/shadow")).Content.Headers.ContentType.MediaType);
+        Assert.Equal("{\"SessionHost\":\"vm-avd-0\",\"SessionId\":2}", await client.GetStringAsync("/Data/shadow/sessionhosts/vm-avd-0/userSessions/2"));
+    }
+}
