@@ -29,13 +29,14 @@ public sealed class Stack : IAsyncLifetime
         start.Environment["NO_BUILD"] = "1";
         process = Process.Start(start);
         var up = new TaskCompletionSource();
+        var errors = new System.Collections.Concurrent.ConcurrentQueue<string>();
         process.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("Portal is up") == true) up.TrySetResult(); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) Console.Error.WriteLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) errors.Enqueue(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         if (await Task.WhenAny(up.Task, process.WaitForExitAsync(), Task.Delay(TimeSpan.FromMinutes(4))) != up.Task)
         {
-            throw new InvalidOperationException("stubs/start.sh did not bring the portal up");
+            throw new InvalidOperationException("stubs/start.sh did not bring the portal up:\n" + string.Join("\n", errors.TakeLast(30)));
         }
     }
 
