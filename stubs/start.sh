@@ -57,6 +57,10 @@ wait_for 'grep -qs "Engine started" "$run_dir/WorkerEngine.log"' "The engine sta
   "config:Administrators=99999999-0000-0000-0000-000000000001" \
   "config:UpdateFeedUri=$cloud/deployment/version.json" \
   "config:WinGetSourceUri=$cloud/winget" \
+  WEBSITE_OWNER_NAME=33333333-3333-3333-3333-333333333333+rg-portal-WestEuropewebspace \
+  WEBSITE_RESOURCE_GROUP=rg-portal \
+  WEBSITE_SITE_NAME=portal-contoso \
+  WEBSITE_HOSTNAME="localhost:$portal_port" \
   ASPNETCORE_ENVIRONMENT=Development \
   dotnet bin/Debug/net10.0/Portal.dll --urls "$portal") &
 wait_for 'curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$portal/Download/ThirdPartyNotice"' "The portal"

@@ -105,15 +105,9 @@ namespace HydraShared.Entities
         public string Note { get; set; }
     }
 
-    public class RoleBasedAccessView
+    /// <summary>A role row as listed to administrators, with its "scene;hostpool" scope key.</summary>
+    public class RoleBasedAccessView : RoleBasedAccessByUserGroupId
     {
-        public Guid Id { get; set; }
-        public Guid GroupId { get; set; }
-        public string UpnOrGroupName { get; set; }
-        public Guid SceneId { get; set; }
-        public Guid HostPoolId { get; set; }
-        public RoleBasedAccessRole Role { get; set; }
-        public string Note { get; set; }
         public string SceneHpIdf { get; set; }
     }
 

@@ -103,6 +103,7 @@ namespace HydraShared
         public string HandleId { get; set; }
         public string Path { get; set; }
         public string ClientIp { get; set; }
+        public string ClientName { get; set; }
         public DateTimeOffset? OpenedOn { get; set; }
     }
 
