@@ -40,7 +40,7 @@ common=(
   "IDENTITY_HEADER=stand-in"
 )
 
-(cd "$repo/stubs/Cloud" && exec dotnet bin/Debug/net10.0/Cloud.dll --urls "$cloud") &
+(cd "$repo/stubs/Cloud" && exec dotnet bin/Debug/net10.0/Cloud.dll --urls "$cloud" --Logging:LogLevel:Microsoft.AspNetCore=Warning) &
 wait_for 'curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$cloud/$tenant/v2.0/.well-known/openid-configuration"' "The Cloud stand-in"
 
 (cd "$repo/stubs/Engine" && exec env "${common[@]}" dotnet bin/Debug/net10.0/Engine.dll) &
