@@ -208,7 +208,7 @@ namespace Portal
                 // Forwarded headers are applied only outside Development, before anything reads
                 // the scheme or host.
                 app.UseForwardedHeaders();
-                app.UseExceptionHandler("/Home/Error");
+                app.UseExceptionHandler("/Account/Error");
             }
 
             var scopeFactory = app.ApplicationServices.GetRequiredService<IServiceScopeFactory>();
