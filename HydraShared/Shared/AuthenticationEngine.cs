@@ -98,7 +98,7 @@ namespace HydraShared
         /// <summary>
         /// ArmClient options for <see cref="ResourceManagerEndpoint"/>, the endpoint being its audience (as in the public cloud).
         /// </summary>
-        internal static ArmClientOptions ArmOptions() => new ArmClientOptions
+        public static ArmClientOptions ArmOptions() => new ArmClientOptions
         {
             Environment = new ArmEnvironment(ResourceManagerEndpoint, ResourceManagerEndpoint.ToString())
         };

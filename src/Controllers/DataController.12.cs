@@ -117,7 +117,7 @@ public partial class DataController : ControllerBase
                 defaultCredientialOptions =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), null, Environment.GetEnvironmentVariable("config:ResourceManagerEndpoint") is { } arm ? new ArmClientOptions { Environment = new ArmEnvironment(new Uri(arm), arm) } : null);
+                            DefaultAzureCredential(c), null, AuthenticationEngine.ArmOptions());
                 subscription =
                     await defaultCredientialOptions
                         .GetDefaultSubscriptionAsync();
@@ -127,7 +127,7 @@ public partial class DataController : ControllerBase
                 defaultCredientialOptions =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), subscriptionGuidString, Environment.GetEnvironmentVariable("config:ResourceManagerEndpoint") is { } arm ? new ArmClientOptions { Environment = new ArmEnvironment(new Uri(arm), arm) } : null);
+                            DefaultAzureCredential(c), subscriptionGuidString, AuthenticationEngine.ArmOptions());
                 subscription =
                     await defaultCredientialOptions.GetSubscriptionResource(
                         SubscriptionResource
@@ -246,7 +246,7 @@ public partial class DataController : ControllerBase
                 defaultCredientialOptions =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), null, Environment.GetEnvironmentVariable("config:ResourceManagerEndpoint") is { } arm ? new ArmClientOptions { Environment = new ArmEnvironment(new Uri(arm), arm) } : null);
+                            DefaultAzureCredential(c), null, AuthenticationEngine.ArmOptions());
                 subscription =
                     await defaultCredientialOptions
                         .GetDefaultSubscriptionAsync();
@@ -256,7 +256,7 @@ public partial class DataController : ControllerBase
                 defaultCredientialOptions =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), subscriptionGuidString, Environment.GetEnvironmentVariable("config:ResourceManagerEndpoint") is { } arm ? new ArmClientOptions { Environment = new ArmEnvironment(new Uri(arm), arm) } : null);
+                            DefaultAzureCredential(c), subscriptionGuidString, AuthenticationEngine.ArmOptions());
                 subscription =
                     await defaultCredientialOptions.GetSubscriptionResource(
                         SubscriptionResource
