@@ -173,9 +173,11 @@ namespace HydraShared.Entities
         /// <summary>Null when the pool or its configuration is missing.</summary>
         public static async Task<HostPoolConfiguration> HostPoolEntityConfigurationGetAsync(Guid hostPoolId)
         {
-            var hostPool = await HostPoolEntityGetAsync(hostPoolId);
-            return string.IsNullOrEmpty(hostPool?.Configuration) ? null : JsonConvert.DeserializeObject<HostPoolConfiguration>(hostPool.Configuration);
+            return ConfigurationOf(await HostPoolEntityGetAsync(hostPoolId));
         }
+
+        static HostPoolConfiguration ConfigurationOf(HostPoolEntity hostPool) =>
+            string.IsNullOrEmpty(hostPool?.Configuration) ? null : JsonConvert.DeserializeObject<HostPoolConfiguration>(hostPool.Configuration);
 
         /// <summary>False when the pool is missing.</summary>
         public static async Task<bool> HostPoolEntityConfigurationSetAsync(Guid hostPoolId, HostPoolConfiguration configuration)
@@ -199,7 +201,7 @@ namespace HydraShared.Entities
             var hostPool = await HostPoolEntityGetAsync(hostPoolId);
             if (hostPool == null) return null;
             var overview = Overview(hostPool);
-            overview.Configuration = string.IsNullOrEmpty(hostPool.Configuration) ? null : JsonConvert.DeserializeObject<HostPoolConfiguration>(hostPool.Configuration);
+            overview.Configuration = ConfigurationOf(hostPool);
             return overview;
         }
 
