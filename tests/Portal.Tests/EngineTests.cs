@@ -61,25 +61,63 @@ public class EngineTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/hostpools/{Pooled}/addhosts")).Item1);
     }
 
+    static async Task<JsonNode> SessionHostAsync(HttpClient client, string id) =>
+        JsonNode.Parse(await client.GetStringAsync($"/Data/sessionhosts/{id}"))["Resource"]["Properties"];
+
     [Fact]
-    public async Task EverySessionHostActionFinishesAndDrainModeShows()
+    public async Task JobsThatCommandHostsAreLoggedWithWhatTheyCarry()
     {
         var admin = await Stack.SignInAsync("admin@contoso.example");
-        var names = new[] { "deallocate", "hibernate", "hibernateonly", "start", "setschedules", "restart", "assignuser", "setnote", "logoff", "message",
-            "delete", "deletewithoutvm", "replacerecreate", "scriptorscriptcollection", "changevmsize", "changeosdisksize" };
-        var results = await Task.WhenAll(names.Select(name => AsyncJobAsync(admin, $"/Data/sessionhosts/{Avd0}/{name}")));
+        var names = new[] { "setschedules", "restart", "setnote", "message", "replacerecreate", "scriptorscriptcollection", "changevmsize", "changeosdisksize" };
+        var results = await Task.WhenAll(names.Select(name => AsyncJobAsync(admin, $"/Data/sessionhosts/{Avd0}/{name}", $"{{\"Job\":\"{name}\"}}")));
         Assert.All(results, n => Assert.Equal(HttpStatusCode.OK, n.Item1));
-        Assert.All(results, n => Assert.EndsWith(" on vm-avd-0.contoso.example: done", n.Item2));
+        var log = await admin.GetStringAsync("/Data/engine/downloadlogfile");
+        Assert.All(names, name => Assert.Contains($"on vm-avd-0.contoso.example carries {{\"Job\":\"{name}\"}}", log));
 
-        Assert.Equal((HttpStatusCode.OK, "DrainModeOn on vm-avd-1.contoso.example: done"), await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/disablelogon"));
-        Assert.False((bool)JsonNode.Parse(await admin.GetStringAsync($"/Data/sessionhosts/{Avd1}"))["Resource"]["Properties"]["AllowNewSession"]);
-        Assert.Equal((HttpStatusCode.OK, "DrainModeOff on vm-avd-1.contoso.example: done"), await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/enablelogon"));
-        Assert.True((bool)JsonNode.Parse(await admin.GetStringAsync($"/Data/sessionhosts/{Avd1}"))["Resource"]["Properties"]["AllowNewSession"]);
-
-        Assert.Equal((HttpStatusCode.OK, "SessionHostMulti on 2 session hosts (RestartSessionHost): done"),
-            await PostAsync(admin, "/Data/batch/sessionhosts/restart", $"{{\"Ids\":[\"{Avd0}\",\"{Avd1}\"]}}"));
         Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/sessionhosts/{Avd0}/explode")).Item1);
         Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, "/Data/batch/sessionhosts/explode", $"{{\"Ids\":[\"{Avd0}\"]}}")).Item1);
+    }
+
+    [Fact]
+    public async Task SessionHostJobsChangeItsRowAndAnUnknownHostFails()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/assignuser", "{\"AssignedUser\":\"admin@contoso.example\"}")).Item1);
+        Assert.Contains(JsonNode.Parse(await admin.GetStringAsync("/Data/my/sessionhosts")).AsArray(), n => (string)n["Id"] == Avd1);
+        var rest = Stack.Anonymous();
+        rest.DefaultRequestHeaders.Add("ApiKey", "rest-key-standin");
+        Assert.Contains(JsonNode.Parse(await rest.GetStringAsync($"/Rest/hostpools/{Pooled}/users/admin@contoso.example/sessionhosts")).AsArray(), n => (string)n["SessionHostId"] == Avd1);
+
+        // A batch does for each host what the single job does.
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, "/Data/batch/sessionhosts/deallocate", $"{{\"Ids\":[\"{Avd1}\"]}}")).Item1);
+        Assert.Equal("Shutdown", (string)(await SessionHostAsync(admin, Avd1))["Status"]);
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/start")).Item1);
+        Assert.Equal("Available", (string)(await SessionHostAsync(admin, Avd1))["Status"]);
+
+        Assert.Equal((HttpStatusCode.OK, "DrainModeOn on vm-avd-1.contoso.example: done"), await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/disablelogon"));
+        Assert.False((bool)(await SessionHostAsync(admin, Avd1))["AllowNewSession"]);
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/sessionhosts/{Avd1}/enablelogon")).Item1);
+        Assert.True((bool)(await SessionHostAsync(admin, Avd1))["AllowNewSession"]);
+
+        var (status, result) = await AsyncJobAsync(admin, $"/Data/sessionhosts/{Guid.NewGuid()}/start");
+        Assert.Equal(HttpStatusCode.Conflict, status);
+        Assert.EndsWith("failed: not found", result);
+    }
+
+    [Fact]
+    public async Task LoggedOffSessionsAndDeletedHostsAreGone()
+    {
+        const string Personal = "66666666-6666-6666-6666-666666666602", Pers1 = "77777777-7777-7777-7777-777777777704";
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Contains("vm-pers-1", await admin.GetStringAsync($"/Data/hostpools/{Personal}/usersessions"));
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/sessionhosts/{Pers1}/logoff")).Item1);
+        Assert.DoesNotContain("vm-pers-1", await admin.GetStringAsync($"/Data/hostpools/{Personal}/usersessions"));
+
+        var rest = Stack.Anonymous();
+        rest.DefaultRequestHeaders.Add("ApiKey", "rest-key-standin");
+        var id = await (await rest.GetAsync($"/Rest/sessionhosts/{Pers1}/delete")).Content.ReadAsStringAsync();
+        Assert.Equal(HttpStatusCode.OK, (await FinishedAsync(rest, $"/Rest/actions/{id}")).Item1);
+        Assert.DoesNotContain(Pers1, await admin.GetStringAsync($"/Data/hostpools/{Personal}/sessionhosts"));
     }
 
     [Fact]
@@ -98,16 +136,18 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task UserSessionJobsFinish()
+    public async Task UserSessionJobsChangeTheSession()
     {
         var admin = await Stack.SignInAsync("admin@contoso.example");
-        foreach (var (name, type) in new[] { ("disconnect", "DisconnectUserSession"), ("logoff", "LogOffUserSession"), ("message", "MessageUserSession") })
-        {
-            Assert.Equal((HttpStatusCode.OK, $"{type} on vm-avd-0.contoso.example/usersessions/1: done"), await PostAsync(admin, $"/Data/usersessions/{AdminSession}/{name}"));
-        }
-        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/deletefslogixprofiles", $"[{{\"SessionId\":\"{HelpdeskSession}\"}}]")).Item1);
-        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/usersessions/{AdminSession}/explode")).Item1);
+        async Task<JsonNode> SessionAsync(string id) =>
+            JsonNode.Parse(await admin.GetStringAsync($"/Data/hostpools/{Pooled}/usersessions")).AsArray().FirstOrDefault(n => (string)n["Id"] == id);
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{AdminSession}/disconnect")).Item1);
+        Assert.Equal(2, (int)(await SessionAsync(AdminSession))["SessionState"]); // Disconnected
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{AdminSession}/logoff")).Item1);
+        Assert.Null(await SessionAsync(AdminSession));
 
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/deletefslogixprofiles", $"[{{\"SessionId\":\"{HelpdeskSession}\"}}]")).Item1);
+        Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/explode")).Item1);
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.OK, (await PostAsync(helpdesk, $"/Data/usersessions/{HelpdeskSession}/disconnect")).Item1);
         var guest = await Stack.SignInAsync("guest@contoso.example");
@@ -115,19 +155,62 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task SceneJobsFinishAndTheLogHoldsProvideLogs()
+    public async Task PostedScenesAreStoredAndTheirPrincipalIsTested()
     {
         var admin = await Stack.SignInAsync("admin@contoso.example");
-        foreach (var (name, type) in new[] { ("testserviceprincipal", "SceneTestServicePrincipal"), ("setallscenes", "SceneSetAllScenes"),
-            ("scenestorerolebasedaccesses", "SceneStoreRoleBasedAccesses"), ("providelogs", "HostRequestZipProvideLogs"), ("securityupdate", "SecurityUpdate") })
+        var scenes = JsonNode.Parse(await admin.GetStringAsync("/Data/scenes")).AsArray();
+        var stored = scenes.ToJsonString();
+        var added = Guid.NewGuid().ToString();
+        scenes.Add(new JsonObject
+        {
+            ["Id"] = added, ["DisplayName"] = "Fabrikam", ["Enabled"] = false, ["ResTenantId"] = "11111111-1111-1111-1111-111111111111",
+            ["ResApplicationId"] = "55555555-5555-5555-5555-555555555555", ["ResApplicationSecret"] = "not-the-secret"
+        });
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/setallscenes", scenes.ToJsonString())).Item1);
+        Assert.Contains("Fabrikam", await admin.GetStringAsync("/Data/scenes"));
+
+        Assert.Equal((HttpStatusCode.OK, "SceneTestServicePrincipal on Contoso: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/testserviceprincipal"));
+        var (status, result) = await PostAsync(admin, $"/Data/scenes/{added}/testserviceprincipal");
+        Assert.Equal(HttpStatusCode.InternalServerError, status);
+        Assert.Contains("wrong client secret", result);
+        Assert.EndsWith("failed: not found", (await PostAsync(admin, $"/Data/scenes/{Guid.NewGuid()}/testserviceprincipal")).Item2);
+
+        // Posting the list read before removes the added scene and keeps Contoso's secret.
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/setallscenes", stored)).Item1);
+        Assert.DoesNotContain("Fabrikam", await admin.GetStringAsync("/Data/scenes"));
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/testserviceprincipal")).Item1);
+
+        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scenes/{Scene}/testserviceprincipal")).Item1);
+    }
+
+    [Fact]
+    public async Task StoredRoleRowsReplaceTheScenesRowsAndRolesFollowAtSignIn()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        var rows = JsonNode.Parse(await admin.GetStringAsync("/Data/rbacs")).AsArray().Where(n => (string)n["SceneId"] == Scene).ToList();
+        var stored = new JsonArray(rows.Select(n => n.DeepClone()).ToArray()).ToJsonString();
+        var guestRow = new JsonObject { ["UpnOrGroupName"] = "guest@contoso.example", ["Role"] = 100, ["Note"] = "Guest reads the scene" };
+        var posted = new JsonArray(rows.Select(n => n.DeepClone()).Append(guestRow).ToArray()).ToJsonString();
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/scenestorerolebasedaccesses", posted)).Item1);
+        Assert.Contains("Guest reads the scene", await admin.GetStringAsync("/Data/rbacs"));
+        Assert.Contains("Contoso", await (await Stack.SignInAsync("guest@contoso.example")).GetStringAsync("/Data/views/scenes"));
+
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/scenestorerolebasedaccesses", stored)).Item1);
+        Assert.DoesNotContain("Guest reads the scene", await admin.GetStringAsync("/Data/rbacs"));
+        Assert.Equal(rows.Count, JsonNode.Parse(await admin.GetStringAsync("/Data/rbacs")).AsArray().Count(n => (string)n["SceneId"] == Scene));
+    }
+
+    [Fact]
+    public async Task ProvideLogsAndSecurityUpdateAreLogged()
+    {
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        foreach (var (name, type) in new[] { ("providelogs", "HostRequestZipProvideLogs"), ("securityupdate", "SecurityUpdate") })
         {
             Assert.Equal((HttpStatusCode.OK, $"{type} on Contoso: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/{name}"));
         }
         Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/scenes/{Scene}/explode")).Item1);
         Assert.Contains("HostRequestZipProvideLogs on all: done", await admin.GetStringAsync("/Data/engine/downloadlogfile"));
-
-        var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scenes/{Scene}/testserviceprincipal")).Item1);
     }
 
     [Fact]
@@ -221,7 +304,6 @@ public class EngineTests
         client.DefaultRequestHeaders.Add("ApiKey", "rest-key-standin");
         foreach (var (method, route, result) in new[]
         {
-            (HttpMethod.Get, $"/Rest/sessionhosts/{Avd1}/delete", "DeleteSessionHost on vm-avd-1.contoso.example: done"),
             (HttpMethod.Post, $"/Rest/sessionhosts/{Avd1}/resize", "SessionHostResize on vm-avd-1.contoso.example: done"),
             (HttpMethod.Post, $"/Rest/sessionhosts/{Avd1}/scriptorscriptcollection", "ApplyScriptOrCollection on vm-avd-1.contoso.example: done"),
             (HttpMethod.Post, $"/Rest/hostpools/{Pooled}/addhostspartial", "AddSessionHostsPartial on hp-pooled: done")
