@@ -154,7 +154,7 @@ namespace HydraShared.Entities
         Shell,
         StorageAccountFileShare,
         StorageAccountStoredImage,
-        VmImageCreation
+        VmImageCreation = StorageAccountStoredImage
     }
 
     public enum ScriptActionEnum

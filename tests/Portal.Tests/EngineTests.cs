@@ -221,9 +221,11 @@ public class EngineTests
             + "\"VmResourceId\":\"/subscriptions/33333333-3333-3333-3333-333333333333/resourceGroups/rg-avd/providers/Microsoft.Compute/virtualMachines/vm-avd-0\"}";
         Assert.Equal((HttpStatusCode.OK, "ActionLockScene on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/createimage", definition));
         Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImage on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/storageimagedefinition", definition));
+        var listed = JsonNode.Parse(await admin.GetStringAsync("/Data/azure/imagingDefinitions")).AsArray().Single(n => (string)n["TemplateName"] == "Golden");
+        Assert.Equal("Contoso", (string)listed["SceneName"]);
         Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImage on vm-avd-0: done"), await AsyncJobAsync(admin, $"/Data/scenes/{Scene}/runstorageimagedefinition", definition));
         Assert.Equal((HttpStatusCode.OK, "StorageAccountStoredImageDelete on vm-avd-0: done"), await PostAsync(admin, $"/Data/scenes/{Scene}/deletestorageimagedefinition", definition));
-
+        Assert.DoesNotContain("Golden", await admin.GetStringAsync("/Data/azure/imagingDefinitions"));
     }
 
     [Fact]
@@ -249,8 +251,12 @@ public class EngineTests
     public async Task ScriptSyncsFinishForOwnersOnly()
     {
         var admin = await Stack.SignInAsync("admin@contoso.example");
+        var started = DateTime.UtcNow;
         Assert.Equal((HttpStatusCode.OK, "ScriptSync on all: done"), await PostAsync(admin, $"/Data/scripts/{Guid.Empty}/sync"));
         Assert.Equal((HttpStatusCode.OK, "RunnerScriptCollectionSync on all: done"), await PostAsync(admin, $"/Data/scriptcollections/{Guid.Empty}/sync"));
+        // The shared collection is written anew by the sync.
+        var shared = JsonNode.Parse(await admin.GetStringAsync("/Data/scriptcollections")).AsArray().Single(n => (bool)n["Internal"]);
+        Assert.True((DateTime)shared["ChangedUtc"] >= started);
 
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(helpdesk, $"/Data/scripts/{Guid.Empty}/sync")).Item1);
