@@ -69,9 +69,11 @@ namespace Websockets
         public string Key { get; set; }
     }
 
-    /// <summary>Live load figures of a host, as its agent reports them.</summary>
+    /// <summary>Live load figures of a host, as its agent reports them; an endpoint also names itself.</summary>
     public class DeviceInformation
     {
+        public Guid Id { get; set; }
+        public string ComputerName { get; set; }
         public float MemoryFree { get; set; }
         public float MemoryUsage { get; set; }
         public float DiskQueueLength { get; set; }

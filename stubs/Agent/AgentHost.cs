@@ -24,6 +24,7 @@ class AgentHost
 {
     readonly string id;
     readonly string name;
+    readonly string computerName;
     readonly int version;
     readonly string localIp;
     readonly string externalIp;
@@ -44,6 +45,7 @@ class AgentHost
     {
         id = (string)host["id"];
         name = id.Split('/').Last();
+        computerName = (string)host["computerName"];
         version = (int)host["version"];
         localIp = (string)host["localIp"];
         externalIp = (string)host["externalIp"];
@@ -119,6 +121,9 @@ class AgentHost
                 var used = 100f * processes.Sum(p => p.MemoryMb) / memoryMb;
                 return JsonConvert.SerializeObject(new DeviceInformation
                 {
+                    // An endpoint's id is the GUID of its /endpoints/{guid} path.
+                    Id = Guid.TryParse(name, out var endpointId) ? endpointId : Guid.Empty,
+                    ComputerName = computerName,
                     MemoryUsage = used,
                     MemoryFree = 100f - used,
                     ProcessorUsage = Math.Min(100f, processes.Sum(p => p.Cpu)),

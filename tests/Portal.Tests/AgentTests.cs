@@ -44,6 +44,15 @@ public class AgentJobTests
     }
 
     [Fact]
+    public async Task EndpointRowsNameTheirEndpoint()
+    {
+        var admin = await AdminAsync();
+        var row = JsonNode.Parse(await admin.GetStringAsync("/Data/tenants/44444444-4444-4444-4444-444444444444/endpoints")).AsArray().Single();
+        Assert.Equal(("CONTOSO-LT-0042", Endpoint), ((string)row["ComputerName"], (string)row["Id"]));
+        Assert.NotEmpty(await ProcessesAsync(admin, $"/Data/endpoints/{row["Id"]}/processes"));
+    }
+
+    [Fact]
     public async Task RunScriptReturnsWhatTheAgentRan()
     {
         var admin = await AdminAsync();
