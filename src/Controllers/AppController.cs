@@ -56,7 +56,7 @@ namespace Portal.Controllers
 			}
 			else
 			{
-				url = Request.Path.ToString().Replace(@"/app/", "/app/");
+				url = Request.Path.ToString().Replace(@"/App/", "/app/");
 			}
             
             // Unknown client-side page routes fall back to index.html so the single-page app can

@@ -1,6 +1,7 @@
 // Stands in for Entra ID sign-in (OpenID Connect v2: discovery, keys, authorize with the directory's users as
 // one-click choices, token for authorization_code / refresh_token / client_credentials, logout) and for the
-// App Service managed identity endpoint (/msi/token). Users and clients come from cloud.json.
+// App Service managed identity endpoint (/msi/token). Users and clients come from cloud.json. A browser that signs in
+// gets a session cookie; logout returns to the application only when it ended such a session.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
@@ -15,6 +16,9 @@ static partial class Cloud
     record Grant(string Oid, string ClientId, string Nonce, string Scope);
 
     static readonly ConcurrentDictionary<string, Grant> Codes = new(), RefreshTokens = new();
+    // The browsers' sign-in sessions: the value of their session cookie, and the user's oid.
+    static readonly ConcurrentDictionary<string, string> Sessions = new();
+    const string SessionCookie = "standin-session";
     static readonly string[] OidcScopes = ["openid", "profile", "offline_access", "email"];
 
     static void MapSignIn(WebApplication app)
@@ -56,6 +60,9 @@ static partial class Cloud
             }
             var code = NewSecret();
             Codes[code] = new Grant((string)user["oid"], (string)client["clientId"], query["nonce"], query["scope"]);
+            var session = NewSecret();
+            Sessions[session] = (string)user["oid"];
+            request.HttpContext.Response.Cookies.Append(SessionCookie, session, new CookieOptions { HttpOnly = true, Secure = true });
             return Results.Content($"<!DOCTYPE html><html><body onload=\"document.forms[0].submit()\"><form method=\"post\" action=\"{H(query["redirect_uri"])}\">" +
                 $"<input type=\"hidden\" name=\"code\" value=\"{code}\"><input type=\"hidden\" name=\"state\" value=\"{H(query["state"])}\">" +
                 "<noscript><button>Continue</button></noscript></form></body></html>", "text/html");
@@ -98,7 +105,11 @@ static partial class Cloud
         oidc.MapGet("/oauth2/v2.0/logout", (HttpRequest request) =>
         {
             string to = request.Query["post_logout_redirect_uri"], state = request.Query["state"];
-            return string.IsNullOrEmpty(to) ? Results.Content("Signed out.") : Results.Redirect(state == null ? to : QueryHelpers.AddQueryString(to, "state", state));
+            var ended = request.Cookies.TryGetValue(SessionCookie, out var session) && Sessions.TryRemove(session, out _);
+            request.HttpContext.Response.Cookies.Delete(SessionCookie);
+            if (!ended || string.IsNullOrEmpty(to))
+                return Results.Content("<!DOCTYPE html><html><head><title>Signed out</title></head><body><p>Signed out.</p></body></html>", "text/html");
+            return Results.Redirect(state == null ? to : QueryHelpers.AddQueryString(to, "state", state));
         });
 
         // App Service style managed identity: the identity is the client named by client_id, else the first client (the portal's).

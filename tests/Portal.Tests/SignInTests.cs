@@ -17,8 +17,9 @@ public class SignInTests
         Assert.Equal(HttpStatusCode.OK, shell.StatusCode);
         Assert.Contains("<title>Portal</title>", await shell.Content.ReadAsStringAsync());
 
-        // An unknown client-side page falls back to the shell; Pages hands on to the app.
-        Assert.Contains("<title>Portal</title>", await client.GetStringAsync("/app/pages/hostpools"));
+        // The shell under the controller's own path; an unknown client-side page falls back to it; Pages hands on to the app.
+        Assert.Contains("<title>Portal</title>", await client.GetStringAsync("/App/index.html"));
+        Assert.Contains("<title>Portal</title>", await client.GetStringAsync("/App/pages/hostpools"));
         Assert.Equal("/App", (await client.GetAsync("/Pages/anything")).Headers.Location.ToString());
     }
 
@@ -57,13 +58,13 @@ public class SignInTests
     {
         var client = await Stack.SignInAsync("admin@contoso.example");
         var response = await client.GetAsync("/Account/SignOut");
-        // Follow the sign-out through the identity service back to the portal.
-        while (response.StatusCode == HttpStatusCode.Redirect && !response.Headers.Location.ToString().EndsWith("/Account/SignedOut"))
+        // Follow every redirect, as a browser does, through the identity service and back to the portal.
+        for (var hops = 0; response.StatusCode == HttpStatusCode.Redirect; hops++)
         {
-            var next = new Uri(response.RequestMessage.RequestUri, response.Headers.Location);
-            response = await client.GetAsync(next);
+            Assert.True(hops < 10, "The sign-out redirects without end");
+            response = await client.GetAsync(new Uri(response.RequestMessage.RequestUri, response.Headers.Location));
         }
-        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Contains("Signed out.", await response.Content.ReadAsStringAsync());
         var after = await client.GetAsync("/Data/user");
         Assert.Equal(HttpStatusCode.Redirect, after.StatusCode);
         Assert.StartsWith(Stack.Cloud, after.Headers.Location.ToString());
