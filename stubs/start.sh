@@ -61,7 +61,6 @@ wait_for 'grep -qs "Engine started" "$run_dir/WorkerEngine.log"' "The engine sta
   WEBSITE_RESOURCE_GROUP=rg-portal \
   WEBSITE_SITE_NAME=portal-contoso \
   WEBSITE_HOSTNAME="localhost:$portal_port" \
-  ASPNETCORE_ENVIRONMENT=Development \
   dotnet bin/Debug/net10.0/Portal.dll --urls "$portal") &
 wait_for 'curl -s -o /dev/null --cacert "$SSL_CERT_FILE" "$portal/Download/ThirdPartyNotice"' "The portal"
 

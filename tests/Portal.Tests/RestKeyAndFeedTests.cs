@@ -20,6 +20,11 @@ public class RestKeyAndFeedTests
         client.DefaultRequestHeaders.Add("ApiKey", "rest-key-standin");
         var scripts = JsonNode.Parse(await client.GetStringAsync("/Rest/scripts")).AsArray();
         Assert.NotEmpty(scripts);
+
+        // A failing request gets the error page, not the exception.
+        var failed = await client.GetAsync("/Rest/actions/not-a-guid");
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Contains("<title>Error</title>", await failed.Content.ReadAsStringAsync());
     }
 
     [Fact]
