@@ -950,7 +950,7 @@ namespace Portal.Controllers
                 };
 
                 if (r2.GroupId != Guid.Empty)
-                    r.UpnOrGroupName = r2.GroupId.ToString();
+                    r2.UpnOrGroupName = r2.GroupId.ToString();
 
                 rbacsView.Add(r2);
             }

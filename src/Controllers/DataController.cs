@@ -20,6 +20,7 @@ using Azure.Identity;
 using Azure.Security.KeyVault.Secrets;
 using HydraShared.V2;
 using Azure.ResourceManager;
+using Azure.ResourceManager.AppService;
 using Microsoft.AspNetCore.Hosting.Server;
 using Websockets;
 using Microsoft.AspNetCore.Authentication;
