@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using AutoMapper;
@@ -8,8 +7,6 @@ using Azure.ResourceManager;
 using HydraShared.Entities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-
-[assembly: InternalsVisibleTo("Portal.Tests")]
 
 namespace HydraShared
 {

@@ -15,14 +15,10 @@ namespace Azure.ResourceManager.AppService
         {
         }
 
-        /// <summary>The site's resource as Resource Manager returns it (JSON).</summary>
-        public BinaryData Data { get; private set; }
-
         public async Task<Response<WebSiteResource>> GetAsync(CancellationToken cancellationToken = default)
         {
             var response = await SendAsync(RequestMethod.Get, "", cancellationToken);
-            var site = new WebSiteResource(Client, Id) { Data = response.Content };
-            return Response.FromValue(site, response);
+            return Response.FromValue(new WebSiteResource(Client, Id), response);
         }
 
         public async Task<Response> RestartAsync(CancellationToken cancellationToken = default)

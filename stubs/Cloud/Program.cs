@@ -1,7 +1,7 @@
 // Stands in for the cloud services the portal calls: Entra ID sign-in, Microsoft Graph, Resource Manager, Key Vault,
 // managed identity, storage, the update feed. One minimal-API program on https://localhost:5443 (or --urls).
 // Each file adds its endpoints as a method `static void MapXxx(WebApplication app)` of the partial class Cloud;
-// Main calls every such method. All answers are computed from Data (cloud.json, or the file named by CLOUD_DATA).
+// Main calls every such method. All answers are computed from Data (cloud.json).
 using System.Reflection;
 using System.Text.Json.Nodes;
 
@@ -15,8 +15,7 @@ static partial class Cloud
         var builder = WebApplication.CreateBuilder(args);
         builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "https://localhost:5443");
         var app = builder.Build();
-        var path = Environment.GetEnvironmentVariable("CLOUD_DATA") ?? Path.Combine(AppContext.BaseDirectory, "cloud.json");
-        Data = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+        Data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cloud.json"))).AsObject();
         foreach (var map in typeof(Cloud).GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
             if (map.Name.StartsWith("Map") && map.GetParameters() is [{ ParameterType: var type }] && type == typeof(WebApplication))
                 map.Invoke(null, [app]);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using AutoMapper;
@@ -6,6 +7,8 @@ using HydraShared;
 using HydraShared.Entities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
+using Websockets;
 using Xunit;
 using static HydraShared.AuthenticationEngine;
 
@@ -14,7 +17,13 @@ namespace Portal.Tests;
 [Collection("Repository")]
 public class AuthenticationEngineTests
 {
-    static AuthenticationScene NewScene() => new() { CryptoKey = RandomNumberGenerator.GetBytes(32) };
+    /// <summary>A scene whose crypto key is a new Hydra-CryptoKey, taken as the portal takes it.</summary>
+    static async Task<AuthenticationScene> NewSceneAsync()
+    {
+        Initialize(NullLogger.Instance, null, Settings(("Hydra-CryptoKey", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)))));
+        await SetAllCryptoKeys();
+        return new AuthenticationScene();
+    }
 
     static IConfiguration Settings(params (string Key, string Value)[] settings)
     {
@@ -22,9 +31,9 @@ public class AuthenticationEngineTests
     }
 
     [Fact]
-    public void PasswordsAreEncryptedOnceAndOnlyTheirSceneDecryptsThem()
+    public async Task PasswordsAreEncryptedOnceAndOnlyTheirSceneDecryptsThem()
     {
-        var scene = NewScene();
+        var scene = await NewSceneAsync();
         // The controllers' rule: a value that does not decrypt is plain text and gets encrypted.
         var password = "P@ssw0rd";
         for (int i = 0; i < 2; i++)
@@ -32,7 +41,7 @@ public class AuthenticationEngineTests
             if (string.IsNullOrEmpty(scene.DecryptString(password))) password = scene.EncryptString(password);
         }
         Assert.Equal("P@ssw0rd", scene.DecryptString(password));
-        Assert.Equal("", NewScene().DecryptString(password));
+        Assert.Equal("", (await NewSceneAsync()).DecryptString(password));
         Assert.All(new[] { null, "", "plain text", "QUJDREVGR0hJSktMTU5PUFFSU1RVVldYWVo0NTY3ODk=" }, v => Assert.Equal("", scene.DecryptString(v)));
         Assert.Null(scene.EncryptString(null));
     }
@@ -90,7 +99,7 @@ public class AuthenticationEngineTests
         Assert.Equal(64, wsKey.Length);
         Assert.Equal(wsKey, (await Repository.SystemStateGetAsync(SystemStateType.NotifcationsKey)).Store);
         Assert.Equal(wsKey, await GetWebSocketKeyAsync());
-        Assert.Equal((await Hydra.InstallationDate()).ToString("o"), (await Repository.GetAsync<SystemState>(Hydra.InstallationDateId)).Store);
+        Assert.Equal((await Hydra.InstallationDate()).ToString("o"), (await Repository.GetAsync<SystemState>("InstallationDate")).Store);
     }
 }
 
@@ -104,8 +113,14 @@ public class AuthenticationEngineJobTests
         Assert.Equal("false", await admin.GetStringAsync("/Data/engine/us"));
         Assert.Equal("false", await admin.GetStringAsync("/Data/engine/NdTCheck"));
         var key = (string)JsonNode.Parse(await admin.GetStringAsync("/Data/systemstates/NotifcationsKey"))["Store"];
-        Assert.Equal(64, key.Length);
-        Assert.Contains(key, await admin.GetStringAsync("/Data/systemstates/NotifcationsKey"));
+
+        // It is the key an agent is let in with.
+        var id = "/endpoints/" + Guid.NewGuid();
+        using var agent = new ClientWebSocket();
+        await agent.ConnectAsync(new Uri(Stack.Portal.Replace("https:", "wss:") + "/ws"), default);
+        await WebSocketText.SendAsync(agent, JsonConvert.SerializeObject(new AgentHello { Id = id, Version = 3000001, Key = key }), default);
+        for (var i = 0; i < 20 && !(await admin.GetStringAsync("/Debug/ws")).Contains(id); i++) await Task.Delay(250);
+        Assert.Contains(id, await admin.GetStringAsync("/Debug/ws"));
 
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.BadRequest, (await helpdesk.GetAsync("/Data/systemstates/NotifcationsKey")).StatusCode);
@@ -125,7 +140,9 @@ public class AuthenticationEngineJobTests
         }
         var encrypted = await PostAndRead("Local#Pw1");
         var key = (string)JsonNode.Parse(File.ReadAllText(Path.Combine(Stack.Repo, "stubs/Cloud/cloud.json")))["secrets"]["Hydra-CryptoKey"];
-        Assert.Equal("Local#Pw1", new AuthenticationScene { CryptoKey = Convert.FromBase64String(key) }.DecryptString(encrypted));
+        Initialize(NullLogger.Instance, null, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["Hydra-CryptoKey"] = key }).Build());
+        await SetAllCryptoKeys();
+        Assert.Equal("Local#Pw1", new AuthenticationScene().DecryptString(encrypted));
         Assert.Equal(encrypted, await PostAndRead(encrypted));
     }
 }

@@ -4,6 +4,9 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Xunit;
 
+// Tests of both collections set AuthenticationEngine's crypto key, which is static: one collection at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Portal.Tests;
 
 /// <summary>
