@@ -3,7 +3,8 @@
 // columns (id, name, type in lower case, location, resourceGroup, subscriptionId, subscriptionName, tenantId, tags,
 // properties, ...), ordered by id. Outside `join (...)` parts, the types compared in `type =~ "..."` / `type == "..."`
 // select the rows when there are any, and simple projections such as `Alias=properties.x.y` or `Alias=tostring(name)`
-// add their columns.
+// add their columns. Location filters, mv-expand, strcat/iff names, union branches and the query's ordering are not
+// evaluated, so a query for a network's subnets answers the virtual networks.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
