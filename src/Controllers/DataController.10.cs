@@ -42,9 +42,14 @@ public partial class DataController : ControllerBase
 
         await AuthenticationEngine.SceneLoadAsync(false);
         _logger.LogDebug($"Loading scenes. Current number of scenes: {AuthenticationEngine.AuthenticationScenes.Count}");
-        // Only enabled scenes match. If none matches, auth is null and the next call fails. The
-        // role check above does not prove that the scene exists.
+        // Only enabled scenes match. The role check above does not prove that the scene exists, so
+        // a missing one ends here as 404.
         var auth = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == id);
+        if (auth == null)
+        {
+            HttpContext.Response.StatusCode = (int)System.Net.HttpStatusCode.NotFound;
+            return null;
+        }
         var arm = await auth.GetAzResArmClientAsync();
 
         var rolloutResources = new ViewRolloutResources();
@@ -141,10 +146,9 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
             await Task.WhenAll(rgsT, t, vmSizes, ti);
         }
 
-        // A null result from query1 is treated as empty. The query2 result gets no such fallback
-        // and is enumerated later as it is.
+        // A null result from either query is treated as empty.
         var resGraph = await t ?? new List<GeneralResourceClassSimple>();
-        var resGraphImageFromVm = await ti;
+        var resGraphImageFromVm = await ti ?? new List<GeneralResourceClassSimple>();
         var vmSizesR = (isHci ? new List<VmSize>() : await vmSizes);
         var rgs = await rgsT;
 

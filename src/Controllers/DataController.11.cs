@@ -184,8 +184,8 @@ public partial class DataController : ControllerBase
         subscriptionId = Az.GetPartsOfId(subscriptionId, ResourceType.StorageAccount);
         var authenticationScene = AuthenticationScenes.FirstOrDefault(n => n.Id == sceneId);
         var currentUser = await GetCurrentUserAsync(_httpContext, _graphServiceClient);
-        // If no scene matches sceneId, authenticationScene is null here.
-        var role = await currentUser.GetAccessRoleBySceneIdAsync(authenticationScene.Id);
+        // If no scene matches sceneId, authenticationScene is null here and no role applies.
+        var role = authenticationScene == null ? RoleBasedAccessRole.None : await currentUser.GetAccessRoleBySceneIdAsync(authenticationScene.Id);
         // Listing open files only needs the Reader role; on denial the status is set to 401 and
         // null is returned.
         if (role < RoleBasedAccessRole.Reader)

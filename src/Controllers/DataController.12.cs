@@ -51,13 +51,13 @@ public partial class DataController : ControllerBase
     /// any failure yields 400 with the exception message as the body.
     /// </summary>
     [HttpGet("Restart"), HttpOptions("Restart")]
-    public async Task<bool> RestartWebApp()
+    public async Task<ActionResult<bool>> RestartWebApp()
     {
         var user = await WebAuthenticationHelper.GetCurrentUserAsync(this._httpContext, this._graphServiceClient);
         if (user.IsFullAdmin == false)
         {
             this.HttpContext.Response.StatusCode = 401;
-            return false;
+            return StatusCode(401, false);
         }
 
         try
@@ -179,11 +179,10 @@ public partial class DataController : ControllerBase
         catch (Exception ex)
         {
             this.HttpContext.Response.StatusCode = 400;
-            // The response body stream is replaced with the message text, so the client sees the
-            // plain message instead of a serialized false.
-            this.HttpContext.Response.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(ex.Message));
             this._logger.LogError(ex,"Error during restart: " +ex.Message, _category: "Restart");
-            return false;
+            // The message text is the response body, so the client sees the plain message instead
+            // of a serialized false.
+            return new ContentResult { Content = ex.Message, StatusCode = 400 };
         }
     }
 
@@ -192,14 +191,14 @@ public partial class DataController : ControllerBase
     /// cloud choice and subscription lookup as Restart.
     /// </summary>
     [HttpGet("Update"), HttpOptions("Update")]
-    public async Task<bool> UpdateWebApp()
+    public async Task<ActionResult<bool>> UpdateWebApp()
     {
         
         var user = await WebAuthenticationHelper.GetCurrentUserAsync(this._httpContext, this._graphServiceClient);
         if (user.IsFullAdmin == false)
         {
             this.HttpContext.Response.StatusCode = 401;
-            return false;
+            return StatusCode(401, false);
         }
 
         try
@@ -306,10 +305,9 @@ public partial class DataController : ControllerBase
         catch (Exception ex)
         {
             this.HttpContext.Response.StatusCode = 400;
-            // As in Restart, the message text replaces the body so the caller can read the reason.
-            this.HttpContext.Response.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(ex.Message));
             this._logger.LogError(ex,"Error during update: " +ex.Message, _category: "Update");
-            return false;
+            // As in Restart, the message text is the body so the caller can read the reason.
+            return new ContentResult { Content = ex.Message, StatusCode = 400 };
         }
     }
     

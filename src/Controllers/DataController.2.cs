@@ -194,7 +194,7 @@ namespace Portal.Controllers
 
                 // Has user write right? 
                 WebAuthenticationHelper.UserWeb user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-                RoleBasedAccessRole role = await user.GetAccessRoleBySceneIdAsync(auth.Id);
+                RoleBasedAccessRole role = auth == null ? RoleBasedAccessRole.None : await user.GetAccessRoleBySceneIdAsync(auth.Id);
 
                 if (role < RoleBasedAccessRole.SceneHelpdesk)
                 {
@@ -233,7 +233,7 @@ namespace Portal.Controllers
 
             // Has user write right? 
             var user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await user.GetAccessRoleBySceneIdAsync(auth.Scene.Id);
+            var role = auth == null ? RoleBasedAccessRole.None : await user.GetAccessRoleBySceneIdAsync(auth.Scene.Id);
 
             if (role < RoleBasedAccessRole.SceneAdmin)
             {
@@ -404,6 +404,7 @@ namespace Portal.Controllers
                     {
                         try
                         {
+                            sessionHosts[i].Advanced ??= new SessionHostAdvanced();
                             sessionHosts[i].Advanced.Info = JsonConvert.DeserializeObject<DeviceInformation>(tasks[i].Result.ResultString);
                             if (sessionHosts[i].Advanced.Info != null)
                             {
@@ -565,7 +566,7 @@ namespace Portal.Controllers
             if (!user.IsFullAdmin)
             {
                 HttpContext.Response.StatusCode = StatusCodes.Status401Unauthorized;
-                return null;
+                return new ContentResult { StatusCode = StatusCodes.Status401Unauthorized };
             }
 
             string sessionHostPath = $"/endpoints/{id}";
@@ -599,6 +600,7 @@ namespace Portal.Controllers
             }
         }
 
+        [HttpPost]
         [Route("endpoints/{id}/processes/{pid}/kill")]
         public async Task<ContentResult> EndpointProcessKill([FromRoute] Guid id, string pid)
         {
@@ -607,7 +609,7 @@ namespace Portal.Controllers
             if (!user.IsFullAdmin)
             {
                 HttpContext.Response.StatusCode = StatusCodes.Status401Unauthorized;
-                return null;
+                return new ContentResult { StatusCode = StatusCodes.Status401Unauthorized };
             }
 
             string sessionHostPath = $"/endpoints/{id}";

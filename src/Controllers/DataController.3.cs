@@ -20,10 +20,10 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
         //Check if user is admin
         if (!user.IsFullAdmin)
         {
-            // The 401 is set on the response and the action returns null, so the client receives
-            // an empty body with that status.
+            // The 401 is set on the response and the action returns an empty result, so the client
+            // receives an empty body with that status.
             HttpContext.Response.StatusCode = 401;
-            return null;
+            return new ContentResult { StatusCode = 401 };
         }
         // Connected hosts are keyed by this path, so the id must match the one the agent
         // registered under.
@@ -250,8 +250,12 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
             }
 
             // This only records the request in the repository. Nothing here stops work already
-            // running, and the state is overwritten whatever its current value, including
-            // Finished.
+            // running, and a finished or failed action keeps its state.
+            if (action.State == ActionState.Finished || action.State == ActionState.Failed)
+            {
+                return new ContentResult() { Content = "Action already finished", StatusCode = 409 };
+            }
+
             action.State = ActionState.CancellationRequested;
             await Repository.ActionSetOrUpdateAsync(action);
 

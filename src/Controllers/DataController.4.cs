@@ -135,7 +135,7 @@ namespace Portal.Controllers
                         await AuthenticationEngine.SceneLoadAsync();
                         _logger.LogDebug($"Loading scenes. Current number of scenes: {AuthenticationEngine.AuthenticationScenes.Count}", null, nameof(HostPoolSetSettings));
                         var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == action.Scene);
-
+                        if (scene is null) return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                         // A password that does not decrypt under the pool's scene is taken as
                         // plain text and encrypted here. One that does decrypt is kept as sent, so
@@ -219,6 +219,7 @@ namespace Portal.Controllers
                         await AuthenticationEngine.SceneLoadAsync();
                         _logger.LogDebug($"Loading scenes. Current number of scenes: {AuthenticationEngine.AuthenticationScenes.Count}", null, nameof(HostPoolSetSettings));
                         var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == action.Scene);
+                        if (scene is null) return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                         // The service domain password follows the same rule as the deployment
                         // passwords: it is encrypted only when it does not already decrypt under
@@ -377,9 +378,8 @@ namespace Portal.Controllers
             if (userRole < RoleBasedAccessRole.Viewer)
             {
                 HttpContext.Response.StatusCode = 401;
-                // The response is a 401 status with no body; the null result leaves the status set
-                // above.
-                return null;
+                // The response is a 401 status with no body.
+                return new ContentResult { StatusCode = 401 };
             }
 
             var item = await Repository.SessionHostEntityGetAsync(Guid.Parse(id));
@@ -453,7 +453,7 @@ namespace Portal.Controllers
                 if (userRole < RoleBasedAccessRole.Viewer)
                 {
                     HttpContext.Response.StatusCode = 401;
-                    return null;
+                    return new ContentResult { StatusCode = 401 };
                 }
 
                 // Resource must hold the session JSON with its Properties. Session state, user

@@ -112,6 +112,7 @@ namespace Portal.Controllers
             }
         }
 
+        [HttpPost]
         [Route("usersessions/{id}/processes/{pid}/kill")]
         public async Task<ContentResult> UserSessionProcessKill([FromRoute] Guid id, String pid)
         {
@@ -876,7 +877,12 @@ namespace Portal.Controllers
                 else
                 {
                     var userSessionEntity = await Repository.UserSessionEntityGetAsync(Guid.Parse(id));
-
+                    if (userSessionEntity == null)
+                        return new ContentResult
+                        {
+                            Content = "Session not found.",
+                            StatusCode = (int)System.Net.HttpStatusCode.NotFound
+                        };
 
                     var user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
 

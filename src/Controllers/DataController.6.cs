@@ -294,9 +294,9 @@ namespace Portal.Controllers {
                     }
                 }
 
-                // Internal collections can't be overwritten, even by administrators.
-                // orgScriptCollection is assumed to exist for any non-empty id.
-                if (scriptCollection.Id != Guid.Empty && orgScriptCollection.Internal) {
+                // Internal collections can't be overwritten, even by administrators. A non-empty id
+                // that is not stored yet is a new collection.
+                if (scriptCollection.Id != Guid.Empty && orgScriptCollection != null && orgScriptCollection.Internal) {
                     HttpContext.Response.StatusCode = 401;
                     return null;
                 }

@@ -24,9 +24,10 @@ namespace Portal.Controllers
             // Roles are compared by their order, so Editor and every role above it may queue jobs.
             if (sceneAccess < RoleBasedAccessRole.Editor)
             {
-                // The status is set directly and null is returned, so the response body is empty.
+                // The status is set directly and an empty result is returned, so the response body is
+                // empty.
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             // Only a "mode" header with exactly the value "async" makes the call return at once.
@@ -39,6 +40,8 @@ namespace Portal.Controllers
                 string body = await reader.ReadToEndAsync();
 
                 var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<AzResourceAutomationVmImageCreation>(body);
+                if (configuration == null)
+                    return new ContentResult { Content = "No valid data", StatusCode = 400 };
 
                 // The scene in the route always overrides any SceneId given in the body, so a
                 // caller can only queue work against a scene whose access was checked above.
@@ -47,6 +50,8 @@ namespace Portal.Controllers
                 // The scene comes from the cached scene list and must be enabled. Nothing here
                 // reloads that list, unlike AvailableLocations.
                 var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == configuration.SceneId);
+                if (scene == null)
+                    return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                 // If the supplied value does not decrypt to anything with the scene's key, it is
                 // taken to be plain text and is encrypted before it is stored. A value that
@@ -93,7 +98,7 @@ namespace Portal.Controllers
             if (sceneAccess < RoleBasedAccessRole.Editor)
             {
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             var asyncMode = _httpContext.HttpContext.Request.Headers.ContainsKey("mode") &&
@@ -104,10 +109,14 @@ namespace Portal.Controllers
                 string body = await reader.ReadToEndAsync();
 
                 var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<AzResourceAutomationVmImageCreation>(body);
+                if (configuration == null)
+                    return new ContentResult { Content = "No valid data", StatusCode = 400 };
 
                 configuration.SceneId = id;
 
                 var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == configuration.SceneId);
+                if (scene == null)
+                    return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                 if (string.IsNullOrEmpty(scene.DecryptString(configuration.ServiceDomainPwEncrypted)))
                 {
@@ -117,6 +126,9 @@ namespace Portal.Controllers
                 // An existing definition with the same TemplateId is updated. Otherwise a new one
                 // is created under that id, so storing the definition again overwrites it.
                 var azConfiguration = await Repository.AzResourceAutomationGetAsync(configuration.TemplateId) ?? new AzResourceAutomation();
+                // A definition stored under another scene stays with that scene.
+                if (azConfiguration.Scene != Guid.Empty && azConfiguration.Scene != id)
+                    return new ContentResult { Content = "Access denied", StatusCode = 401 };
 
                 azConfiguration.Id = configuration.TemplateId;
                 azConfiguration.Scene = id;
@@ -161,7 +173,7 @@ namespace Portal.Controllers
             if (sceneAccess < RoleBasedAccessRole.Editor)
             {
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             var asyncMode = _httpContext.HttpContext.Request.Headers.ContainsKey("mode") &&
@@ -172,15 +184,23 @@ namespace Portal.Controllers
                 string body = await reader.ReadToEndAsync();
 
                 var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<AzResourceAutomationVmImageCreation>(body);
+                if (configuration == null)
+                    return new ContentResult { Content = "No valid data", StatusCode = 400 };
 
                 configuration.SceneId = id;
 
                 var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == configuration.SceneId);
+                if (scene == null)
+                    return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                 if (string.IsNullOrEmpty(scene.DecryptString(configuration.ServiceDomainPwEncrypted)))
                 {
                     configuration.ServiceDomainPwEncrypted = scene.EncryptString(configuration.ServiceDomainPwEncrypted);
                 }
+
+                // A definition stored under another scene stays with that scene.
+                if ((await Repository.AzResourceAutomationGetAsync(configuration.TemplateId))?.Scene is Guid storedScene && storedScene != id)
+                    return new ContentResult { Content = "Access denied", StatusCode = 401 };
 
                 // The delete job carries only the id, scene and type of the definition. No
                 // configuration is sent with it.
@@ -222,7 +242,7 @@ namespace Portal.Controllers
             if (sceneAccess < RoleBasedAccessRole.Editor)
             {
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             var asyncMode = _httpContext.HttpContext.Request.Headers.ContainsKey("mode") &&
@@ -233,15 +253,23 @@ namespace Portal.Controllers
                 string body = await reader.ReadToEndAsync();
 
                 var configuration = Newtonsoft.Json.JsonConvert.DeserializeObject<AzResourceAutomationVmImageCreation>(body);
+                if (configuration == null)
+                    return new ContentResult { Content = "No valid data", StatusCode = 400 };
 
                 configuration.SceneId = id;
 
                 var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == configuration.SceneId);
+                if (scene == null)
+                    return new ContentResult { Content = "Scene not found", StatusCode = 404 };
 
                 if (string.IsNullOrEmpty(scene.DecryptString(configuration.ServiceDomainPwEncrypted)))
                 {
                     configuration.ServiceDomainPwEncrypted = scene.EncryptString(configuration.ServiceDomainPwEncrypted);
                 }
+
+                // A definition stored under another scene stays with that scene.
+                if ((await Repository.AzResourceAutomationGetAsync(configuration.TemplateId))?.Scene is Guid storedScene && storedScene != id)
+                    return new ContentResult { Content = "Access denied", StatusCode = 401 };
 
                 // mark this definition as enabled and reset last run time
                 var azConfiguration = new AzResourceAutomation()

@@ -170,11 +170,12 @@ namespace Portal.Controllers
                     {
                         try
                         {
+                            sessionHosts[i].Advanced ??= new SessionHostAdvanced();
                             sessionHosts[i].Advanced.Info = JsonConvert.DeserializeObject<Websockets.DeviceInformation>(tasks[i].Result.ResultString);
                         }
                         catch { }
                     }
-                    else
+                    else if (sessionHosts[i].Advanced != null)
                     {
                         sessionHosts[i].Advanced.Info = null;
                     }
@@ -277,6 +278,7 @@ namespace Portal.Controllers
             return File(filePath, contentType, "BrowserHelper.zip");
         }
 
+        [HttpPost]
         [Route("sessionhosts/{id}/processes/{pid}/kill")]
         public async Task<ContentResult> SessionHostSessionProcessKill([FromRoute] Guid id, string pid)
         {
@@ -286,7 +288,7 @@ namespace Portal.Controllers
             if (sessionHostEntityUI != null)
             {
                 RoleBasedAccessRole userAccessRole = await user.GetAccessRoleByHostPoolIdAsync(sessionHostEntityUI.HostPoolId);
-                if (userAccessRole < RoleBasedAccessRole.ReadOwnSessions)
+                if (userAccessRole < RoleBasedAccessRole.SessionHostHandler)
                 {
                     return new ContentResult() { Content = "Permission denied", StatusCode = 404 };
                 }
@@ -373,7 +375,7 @@ namespace Portal.Controllers
             if (!user.IsFullAdmin)
             {
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             await SceneAction(Guid.Empty, "providelogs");
@@ -392,7 +394,7 @@ namespace Portal.Controllers
             if (!user.IsFullAdmin)
             {
                 HttpContext.Response.StatusCode = 401;
-                return null;
+                return new ContentResult { StatusCode = 401 };
             }
 
             var retVal = await SceneAction(Guid.Empty, "securityupdate");

@@ -74,13 +74,14 @@ static class Engine
     }
 
     /// <summary>
-    /// Stores the entries of seed[list] as T. The named members are objects in seed.json and JSON text in the entity.
+    /// Stores the entries of seed[list] as T. The named members are objects in seed.json and JSON text in the entity;
+    /// a member that an entry leaves out stays empty.
     /// </summary>
     static async Task StoreAllAsync<T>(string list, params (string Name, Type Type)[] json)
     {
         foreach (JObject n in seed[list].DeepClone())
         {
-            foreach (var (name, type) in json) n[name] = JsonConvert.SerializeObject(n[name].ToObject(type));
+            foreach (var (name, type) in json.Where(m => n[m.Name] != null)) n[name] = JsonConvert.SerializeObject(n[name].ToObject(type));
             await Repository.StoreAsync(Guid.Parse((string)n["Id"]).ToString(), n.ToObject<T>());
         }
     }

@@ -18,7 +18,7 @@ namespace Portal.Tests;
 [Collection("Stack")]
 public class AgentJobTests
 {
-    const string Avd0 = "77777777-7777-7777-7777-777777777701", Endpoint = "88888888-8888-8888-8888-888888888801";
+    const string Scene = "44444444-4444-4444-4444-444444444444", Avd0 = "77777777-7777-7777-7777-777777777701", Endpoint = "88888888-8888-8888-8888-888888888801";
 
     /// <summary>Signs the admin in once the agent stand-in has connected its hosts.</summary>
     static async Task<HttpClient> AdminAsync()
@@ -39,8 +39,47 @@ public class AgentJobTests
         var admin = await AdminAsync();
         var pid = (int)(await ProcessesAsync(admin, $"/Data/sessionhosts/{Avd0}/processes")).First(p => (string)p["Name"] == "msedge.exe")["Id"];
 
-        Assert.Equal("Done", await admin.GetStringAsync($"/Data/sessionhosts/{Avd0}/processes/{pid}/kill"));
+        Assert.Equal("Done", await (await admin.PostAsync($"/Data/sessionhosts/{Avd0}/processes/{pid}/kill", null)).Content.ReadAsStringAsync());
         Assert.DoesNotContain(await ProcessesAsync(admin, $"/Data/sessionhosts/{Avd0}/processes"), p => (int)p["Id"] == pid);
+    }
+
+    [Fact]
+    public async Task NeitherAGetNorAReaderKillsAProcess()
+    {
+        var admin = await AdminAsync();
+        foreach (var (route, name) in new[] { ($"/Data/sessionhosts/{Avd0}/processes", "OUTLOOK.EXE"),
+            ("/Data/usersessions/cccccccc-0000-0000-0000-000000000002/processes", "explorer.exe"), ($"/Data/endpoints/{Endpoint}/processes", "explorer.exe") })
+        {
+            var pid = (int)(await ProcessesAsync(admin, route)).First(p => (string)p["Name"] == name)["Id"];
+            await admin.GetAsync($"{route}/{pid}/kill");
+            Assert.Contains(await ProcessesAsync(admin, route), p => (int)p["Id"] == pid);
+        }
+
+        // The guest, given a reader's role on the scene, lists the host's processes but kills none.
+        var rows = JsonNode.Parse(await admin.GetStringAsync("/Data/rbacs")).AsArray().Where(n => (string)n["SceneId"] == Scene).ToList();
+        var reader = new JsonObject { ["UpnOrGroupName"] = "guest@contoso.example", ["Role"] = 100, ["Note"] = "Guest reads the scene" };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/Data/scenes/{Scene}/scenestorerolebasedaccesses", Json(new JsonArray(rows.Select(n => n.DeepClone()).Append(reader).ToArray())))).StatusCode);
+        try
+        {
+            var guest = await Stack.SignInAsync("guest@contoso.example");
+            var pid = (int)(await ProcessesAsync(admin, $"/Data/sessionhosts/{Avd0}/processes")).First(p => (string)p["Name"] == "OUTLOOK.EXE")["Id"];
+            Assert.Equal("Permission denied", await (await guest.PostAsync($"/Data/sessionhosts/{Avd0}/processes/{pid}/kill", null)).Content.ReadAsStringAsync());
+            Assert.Contains(await ProcessesAsync(admin, $"/Data/sessionhosts/{Avd0}/processes"), p => (int)p["Id"] == pid);
+        }
+        finally
+        {
+            await admin.PostAsync($"/Data/scenes/{Scene}/scenestorerolebasedaccesses", Json(new JsonArray(rows.Select(n => n.DeepClone()).ToArray())));
+        }
+    }
+
+    static StringContent Json(JsonNode body) => new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
+
+    [Fact]
+    public async Task MyHostsListAHostWithoutStoredDetailsWhileAgentsAreConnected()
+    {
+        var admin = await AdminAsync();
+        // vm-pers-2 has no stored details and no agent.
+        Assert.Contains(JsonNode.Parse(await admin.GetStringAsync("/Data/my/sessionhosts")).AsArray(), n => (string)n["Id"] == "77777777-7777-7777-7777-777777777705");
     }
 
     [Fact]

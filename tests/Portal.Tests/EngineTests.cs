@@ -133,6 +133,8 @@ public class EngineTests
 
         var guest = await Stack.SignInAsync("guest@contoso.example");
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(guest, $"/Data/sessionhosts/{Avd1}/logoff")).Item1);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await guest.GetAsync($"/Data/sessionhosts/{Avd1}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await guest.GetAsync($"/Data/usersessions/{HelpdeskSession}")).StatusCode);
     }
 
     [Fact]
@@ -148,6 +150,7 @@ public class EngineTests
 
         Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/deletefslogixprofiles", $"[{{\"SessionId\":\"{HelpdeskSession}\"}}]")).Item1);
         Assert.Equal(HttpStatusCode.NotImplemented, (await PostAsync(admin, $"/Data/usersessions/{HelpdeskSession}/explode")).Item1);
+        Assert.Equal((HttpStatusCode.NotFound, "Session not found."), await PostAsync(admin, $"/Data/usersessions/{Guid.NewGuid()}/disconnect"));
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.OK, (await PostAsync(helpdesk, $"/Data/usersessions/{HelpdeskSession}/disconnect")).Item1);
         var guest = await Stack.SignInAsync("guest@contoso.example");
@@ -229,6 +232,44 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task ImageJobsNeedTheRoleABodyAndTheDefinitionsOwnScene()
+    {
+        var definition = "{\"TemplateId\":\"12121212-0000-0000-0000-000000000002\",\"TemplateName\":\"Silver\",\"ServiceDomainPwEncrypted\":\"pw\","
+            + "\"VmResourceId\":\"/subscriptions/33333333-3333-3333-3333-333333333333/resourceGroups/rg-avd/providers/Microsoft.Compute/virtualMachines/vm-avd-0\"}";
+        var guest = await Stack.SignInAsync("guest@contoso.example");
+        Assert.Equal((HttpStatusCode.Unauthorized, ""), await PostAsync(guest, $"/Data/scenes/{Scene}/createimage", definition));
+        var admin = await Stack.SignInAsync("admin@contoso.example");
+        Assert.Equal(HttpStatusCode.BadRequest, (await PostAsync(admin, $"/Data/scenes/{Scene}/createimage", "")).Item1);
+        Assert.Equal((HttpStatusCode.NotFound, "Scene not found"), await PostAsync(admin, $"/Data/scenes/{Guid.NewGuid()}/createimage", definition));
+
+        // A second scene's editor can neither take over nor delete the first scene's definition.
+        var scenes = JsonNode.Parse(await admin.GetStringAsync("/Data/scenes")).AsArray();
+        var stored = scenes.ToJsonString();
+        var other = Guid.NewGuid().ToString();
+        scenes.Add(new JsonObject
+        {
+            ["Id"] = other, ["DisplayName"] = "Fabrikam", ["Enabled"] = true, ["ResTenantId"] = "11111111-1111-1111-1111-111111111111",
+            ["ResApplicationId"] = "55555555-5555-5555-5555-555555555555", ["ResApplicationSecret"] = "fabrikam-secret"
+        });
+        Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/setallscenes", scenes.ToJsonString())).Item1);
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/storageimagedefinition", definition)).Item1);
+            foreach (var job in new[] { "storageimagedefinition", "runstorageimagedefinition", "deletestorageimagedefinition" })
+            {
+                Assert.Equal((HttpStatusCode.Unauthorized, "Access denied"), await PostAsync(admin, $"/Data/scenes/{other}/{job}", definition));
+            }
+            var listed = JsonNode.Parse(await admin.GetStringAsync("/Data/azure/imagingDefinitions")).AsArray().Single(n => (string)n["TemplateName"] == "Silver");
+            Assert.Equal("Contoso", (string)listed["SceneName"]);
+            Assert.Equal(HttpStatusCode.OK, (await PostAsync(admin, $"/Data/scenes/{Scene}/deletestorageimagedefinition", definition)).Item1);
+        }
+        finally
+        {
+            await PostAsync(admin, $"/Data/scenes/{Scene}/setallscenes", stored);
+        }
+    }
+
+    [Fact]
     public async Task ShareAutomationIsStoredAndDeletedByTheEngine()
     {
         var admin = await Stack.SignInAsync("admin@contoso.example");
@@ -275,8 +316,10 @@ public class EngineTests
         Assert.Equal(HttpStatusCode.Forbidden, (await helpdesk.GetAsync($"/Data/actions/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Data/actions/{Guid.NewGuid()}")).StatusCode);
 
-        Assert.Equal("Cancellation requested", await admin.GetStringAsync($"/Data/actions/{id}/cancel"));
-        Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/Data/actions/{id}")).StatusCode);
+        // A finished action keeps its state.
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/Data/actions/{id}/cancel")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/Data/actions/{id}")).StatusCode);
+
     }
 
     [Fact]
