@@ -197,7 +197,7 @@ namespace Portal
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
-        public async void Configure(IApplicationBuilder app, IWebHostEnvironment env, ILogger<Startup> logger)
+        public void Configure(IApplicationBuilder app, IWebHostEnvironment env, ILogger<Startup> logger)
         {
             if (env.IsDevelopment())
             {
@@ -260,7 +260,7 @@ namespace Portal
             Hydra.HydraClassInit(logger, null, Configuration);
             // The database connection must exist before the authentication engine starts and
             // scenes load.
-            await Hydra.InitializeDatabaseConnectionAndLogAnalyticsAsync();
+            Hydra.InitializeDatabaseConnectionAndLogAnalyticsAsync().GetAwaiter().GetResult();
             AuthenticationEngine.Initialize(logger, mapper, Configuration);
 
             Program.RestKey = Configuration["Hydra-RESTAccess"];
@@ -283,9 +283,9 @@ namespace Portal
             }
 
             AuthenticationEngine.RunningFromPortal();
-            await AuthenticationEngine.SetAllCryptoKeys();
+            AuthenticationEngine.SetAllCryptoKeys().GetAwaiter().GetResult();
 
-            await AuthenticationEngine.SceneLoadAsync(false);
+            AuthenticationEngine.SceneLoadAsync(false).GetAwaiter().GetResult();
         }
     }
 }

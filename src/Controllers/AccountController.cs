@@ -58,13 +58,14 @@ namespace Portal.Controllers
         [HttpGet()]
         public IActionResult SignedOut()
         {
-            // A still-authenticated user goes back to the app; otherwise sign-out runs again.
+            // A still-authenticated user goes back to the app; otherwise the signed-out page ends
+            // the sign-out here, as the identity service redirects back to this action.
             if (User.Identity.IsAuthenticated)
             {
                 return RedirectToAction("CatchAll", "App");
             }
 
-            return SignOut();
+            return File("/ErrorPages/SignedOut.html", "text/html");
         }
         
         [HttpGet()]

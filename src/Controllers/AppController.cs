@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
@@ -27,12 +28,14 @@ namespace Portal.Controllers
         private ILogger<DataController> _logger;
         private IHttpContextAccessor _httpContext;
         private readonly GraphServiceClient _graphServiceClient;
+        private readonly IWebHostEnvironment _environment;
 
-        public AppController(ILogger<DataController> logger, IHttpContextAccessor httpContextAccessor, GraphServiceClient graphServiceClient)
+        public AppController(ILogger<DataController> logger, IHttpContextAccessor httpContextAccessor, GraphServiceClient graphServiceClient, IWebHostEnvironment environment)
 		{
 			_logger = logger;
 			_httpContext = httpContextAccessor;
 			_graphServiceClient = graphServiceClient;
+			_environment = environment;
 		}
 
         #region Angular Routing 
@@ -60,8 +63,8 @@ namespace Portal.Controllers
 			}
             
             // Unknown client-side page routes fall back to index.html so the single-page app can
-            // route them itself.
-            if (url.StartsWith("/app/pages/") && !System.IO.File.Exists(url))
+            // route them itself. The path is looked up in the web root, where File serves it from.
+            if (url.StartsWith("/app/pages/") && !_environment.WebRootFileProvider.GetFileInfo(url).Exists)
             {
                 url = "/app/index.html";
             }

@@ -192,9 +192,8 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
             return new ContentResult() { Content = "Access denied", StatusCode = 401 };
         }
         
-        // Guid.Parse throws on an id that is not a GUID, so a malformed id does not lead to the
-        // 404 below.
-        var action = await Repository.ActionGetAsync(Guid.Parse(id));
+        // An id that is not a GUID finds no action and leads to the 404 below.
+        var action = Guid.TryParse(id, out Guid actionId) ? await Repository.ActionGetAsync(actionId) : null;
         
         if (action != null)
         {

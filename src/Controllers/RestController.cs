@@ -464,7 +464,7 @@ public class RestController : ControllerBase
     [HttpGet("actions/{id}")]
     public async Task<ContentResult> GetActionState([FromRoute] string id)
     {
-        if (await Repository.ActionGetAsync(Guid.Parse(id)) is { } action)
+        if (Guid.TryParse(id, out Guid actionId) && await Repository.ActionGetAsync(actionId) is { } action)
         {
             // Done maps to 200, NotDefined or Running to 202 (still pending), and any other state
             // to 409. The stored Result text is returned in each case.

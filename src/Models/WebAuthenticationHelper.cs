@@ -261,9 +261,9 @@ namespace Portal.Models
 
                 // Cached mappings are never refreshed. A host moved to another pool keeps its old
                 // pool until the cache is cleared.
-                if (_sessionHostHostPoolDic.ContainsKey(sessionHostId))
+                if (_sessionHostHostPoolDic.TryGetValue(sessionHostId, out Guid cachedHostPoolId))
                 {
-                    return _sessionHostHostPoolDic[sessionHostId];
+                    return cachedHostPoolId;
                 }
 
                 Correlation? correlation = null;          
@@ -292,9 +292,8 @@ namespace Portal.Models
                 foreach (var sessionHostId in sessionHostIds)
                 {
                  
-                    if (_sessionHostHostPoolDic.ContainsKey(sessionHostId))
+                    if (_sessionHostHostPoolDic.TryGetValue(sessionHostId, out Guid hostPoolId))
                     {
-                        var hostPoolId = _sessionHostHostPoolDic[sessionHostId];
                         if (!returnValue.Contains(hostPoolId))
                         {
                             returnValue.Add(hostPoolId);
@@ -430,6 +429,19 @@ namespace Portal.Models
 
                     var role = Roles.Where(n => ((n.SceneId == Guid.Empty || n.SceneId == sceneId) && (n.HostPoolId == Guid.Empty)) || n.HostPoolId == hostPoolId).OrderByDescending(m => m.Role).Take(1);
                     var value = role.Any() ? role.First().Role : RoleBasedAccessRole.None;
+
+                    // As in the single-host check, desktop and power users reach only the hosts of
+                    // this pool that are assigned to them.
+                    if (value == RoleBasedAccessRole.DesktopUser || value == RoleBasedAccessRole.PowerUser)
+                    {
+                        Correlation? correlation = null;
+                        var sessionHosts = await Repository.SessionHostEntitiesGetAsync(sessionHostIds, correlation);
+
+                        if (sessionHosts == null || sessionHosts.Any(n => n.HostPoolId == hostPoolId && !string.Equals(n.AssignedUser, Upn, StringComparison.CurrentCultureIgnoreCase)))
+                        {
+                            value = RoleBasedAccessRole.None;
+                        }
+                    }
 
                     if (first)
                     {

@@ -315,11 +315,16 @@ public class EngineTests
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.Forbidden, (await helpdesk.GetAsync($"/Data/actions/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Data/actions/{Guid.NewGuid()}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/Data/actions/not-a-guid")).StatusCode);
 
         // A finished action keeps its state.
         Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/Data/actions/{id}/cancel")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"/Data/actions/{id}")).StatusCode);
 
+        // A failing request gets the error page, not the exception.
+        var failed = await admin.GetAsync("/Data/actions?top=many");
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Contains("<title>Error</title>", await failed.Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -21,10 +21,10 @@ public class RestKeyAndFeedTests
         var scripts = JsonNode.Parse(await client.GetStringAsync("/Rest/scripts")).AsArray();
         Assert.NotEmpty(scripts);
 
-        // A failing request gets the error page, not the exception.
-        var failed = await client.GetAsync("/Rest/actions/not-a-guid");
-        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
-        Assert.Contains("<title>Error</title>", await failed.Content.ReadAsStringAsync());
+        // An id that is not a GUID names no action.
+        var missing = await client.GetAsync("/Rest/actions/not-a-guid");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        Assert.Equal("Action not found", await missing.Content.ReadAsStringAsync());
     }
 
     [Fact]
