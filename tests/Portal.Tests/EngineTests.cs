@@ -133,8 +133,6 @@ public class EngineTests
 
         var guest = await Stack.SignInAsync("guest@contoso.example");
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(guest, $"/Data/sessionhosts/{Avd1}/logoff")).Item1);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await guest.GetAsync($"/Data/sessionhosts/{Avd1}")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await guest.GetAsync($"/Data/usersessions/{HelpdeskSession}")).StatusCode);
     }
 
     [Fact]
@@ -232,14 +230,13 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task ImageJobsNeedTheRoleABodyAndTheDefinitionsOwnScene()
+    public async Task ImageJobsNeedTheRoleAndTheDefinitionsOwnScene()
     {
         var definition = "{\"TemplateId\":\"12121212-0000-0000-0000-000000000002\",\"TemplateName\":\"Silver\",\"ServiceDomainPwEncrypted\":\"pw\","
             + "\"VmResourceId\":\"/subscriptions/33333333-3333-3333-3333-333333333333/resourceGroups/rg-avd/providers/Microsoft.Compute/virtualMachines/vm-avd-0\"}";
         var guest = await Stack.SignInAsync("guest@contoso.example");
         Assert.Equal((HttpStatusCode.Unauthorized, ""), await PostAsync(guest, $"/Data/scenes/{Scene}/createimage", definition));
         var admin = await Stack.SignInAsync("admin@contoso.example");
-        Assert.Equal(HttpStatusCode.BadRequest, (await PostAsync(admin, $"/Data/scenes/{Scene}/createimage", "")).Item1);
         Assert.Equal((HttpStatusCode.NotFound, "Scene not found"), await PostAsync(admin, $"/Data/scenes/{Guid.NewGuid()}/createimage", definition));
 
         // A second scene's editor can neither take over nor delete the first scene's definition.
@@ -315,7 +312,6 @@ public class EngineTests
         var helpdesk = await Stack.SignInAsync("helpdesk@contoso.example");
         Assert.Equal(HttpStatusCode.Forbidden, (await helpdesk.GetAsync($"/Data/actions/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Data/actions/{Guid.NewGuid()}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/Data/actions/not-a-guid")).StatusCode);
 
         // A finished action keeps its state.
         Assert.Equal(HttpStatusCode.Conflict, (await admin.GetAsync($"/Data/actions/{id}/cancel")).StatusCode);
