@@ -107,8 +107,8 @@ namespace Portal
                             throw new UnauthorizedAccessException("Unable to get tenantId from token.");
                         }
 
-                        var p = context.Principal;
-                        var identity = p.Identity as System.Security.Claims.ClaimsIdentity;
+                        var principal = context.Principal;
+                        var identity = principal.Identity as System.Security.Claims.ClaimsIdentity;
 
                         if (identity != null)
                         {
@@ -122,7 +122,7 @@ namespace Portal
                             });
                         }
 
-                        context.Principal = p;
+                        context.Principal = principal;
 
                         // clear the session here to not have to ask for the scene value over and over
                         if (context.HttpContext.Session.IsAvailable)

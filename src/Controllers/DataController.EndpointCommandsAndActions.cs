@@ -104,8 +104,7 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
                                 // The request body is the script id here. Guid.Parse throws on a
                                 // malformed body, and that exception escapes as a server error
                                 // instead of one of the status codes this action returns.
-                                var scriptToInject = await Repository.ScriptGetAsync(Guid.Parse(body));
-                                var script = scriptToInject;
+                                var script = await Repository.ScriptGetAsync(Guid.Parse(body));
                                 var ignoreErrors = "$false";
                                 // Parameters, code and name are Base64-encoded before they go into
                                 // the generated line, so quotes or newlines in them cannot break
@@ -118,15 +117,14 @@ public partial class DataController : Microsoft.AspNetCore.Mvc.ControllerBase
                             scriptToRun.Add(scriptPart);
                         }
                         
-                        var scriptFromB64 = "";
-                        foreach (var scriptFromList in scriptToRun)
+                        var assembledScript = "";
+                        foreach (var scriptLine in scriptToRun)
                         {
-                            scriptFromB64 += scriptFromList + "\n";
+                            assembledScript += scriptLine + "\n";
                         }
                         // The assembled script goes through ScriptSockets.SetScript, and its
                         // result, not the raw text, becomes the message content.
-                        var b64 = ScriptSockets.SetScript(scriptFromB64);
-                        message.Content = b64;
+                        message.Content = ScriptSockets.SetScript(assembledScript);
                         message.Type = CommunicationType.UpdateScript;
 
                         // Running a script waits up to 3600 against 10 for the simple commands and

@@ -154,8 +154,8 @@ namespace Portal.Controllers
                         // The check runs before anything is stored. If the script or collection is
                         // refused, the request returns 500, and neither the configuration nor the
                         // action is written.
-                        var sic = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, configObj.RolloutConfiguration.OptRunScriptCollectionAfterDeployment);
-                        if (!sic)
+                        var allowed = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, configObj.RolloutConfiguration.OptRunScriptCollectionAfterDeployment);
+                        if (!allowed)
                         {
                             return new ContentResult { Content = "Script or Collection not available in tenant", StatusCode = 500 };
 
@@ -232,8 +232,8 @@ namespace Portal.Controllers
 
                         // The delete script is checked against the scene before saving. A refusal
                         // returns without storing the configuration or the action.
-                        var sic = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, configObj.Base.OnDeleteScriptOrScriptCollectionId);
-                        if (!sic)
+                        var allowed = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, configObj.Base.OnDeleteScriptOrScriptCollectionId);
+                        if (!allowed)
                         {
                             return new ContentResult { Content = "Script or Collection not available in tenant", StatusCode = 500 };
 
@@ -315,8 +315,8 @@ namespace Portal.Controllers
                         // stored partly applied.
                         foreach(var script in configObj.ScriptCollection?.Schedules ?? new List<HostPoolConfiguration.ScriptCollectionClass.ScriptCollectionScheduleClass>())
                         {
-                            var sic = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, script.ScriptOrScriptCollectionId);
-                            if (!sic)
+                            var allowed = await Repository.ScriptOrCollectionAllowedInScene(action.Scene, script.ScriptOrScriptCollectionId);
+                            if (!allowed)
                             {
                                 return new ContentResult { Content = "Script or Collection not available in tenant", StatusCode = 500 };
                             }
@@ -385,12 +385,12 @@ namespace Portal.Controllers
             var item = await Repository.SessionHostEntityGetAsync(Guid.Parse(id));
             if (item is not null)
             {
-                var t = new SessionHostViewModel { Id = item.Id, ResourceId = item.ResourceId, Scene = item.Scene, ChangedUtc = item.ChangedUtc, DeploymentState = item.DeploymentState, DeploymentType = item.DeploymentType, HostPoolId = item.HostPoolId };
+                var sessionHost = new SessionHostViewModel { Id = item.Id, ResourceId = item.ResourceId, Scene = item.Scene, ChangedUtc = item.ChangedUtc, DeploymentState = item.DeploymentState, DeploymentType = item.DeploymentType, HostPoolId = item.HostPoolId };
                 // Advanced and Resource are stored as JSON strings. Each one is expanded only when
                 // present, otherwise the view model leaves it unset.
-                if (!string.IsNullOrEmpty(item.Advanced)) t.Advanced = JsonConvert.DeserializeObject<SessionHostAdvanced>(item.Advanced);
-                if (!string.IsNullOrEmpty(item.Resource)) t.Resource = JsonConvert.DeserializeObject<HydraShared.V2.SessionHost>(item.Resource);
-                return Ok(t);
+                if (!string.IsNullOrEmpty(item.Advanced)) sessionHost.Advanced = JsonConvert.DeserializeObject<SessionHostAdvanced>(item.Advanced);
+                if (!string.IsNullOrEmpty(item.Resource)) sessionHost.Resource = JsonConvert.DeserializeObject<HydraShared.V2.SessionHost>(item.Resource);
+                return Ok(sessionHost);
             }
 
             return NotFound();
@@ -458,30 +458,30 @@ namespace Portal.Controllers
 
                 // Resource must hold the session JSON with its Properties. Session state, user
                 // name, application type and create time are all taken from it.
-                var v = JsonConvert.DeserializeObject<HydraShared.V2.UserSession>(item.Resource);
+                var session = JsonConvert.DeserializeObject<HydraShared.V2.UserSession>(item.Resource);
                 // An Azure resource ID split on "/" has an empty first element. For
                 // ".../hostPools/hp/sessionHosts/sh/userSessions/3", index 8 is "hp", index 10 is
                 // "sh" and index 12 is "3". A shorter ID throws, and a non-numeric session ID
                 // makes int.Parse throw.
-                var arr = item.ResourceId.Split("/");
+                var ids = item.ResourceId.Split("/");
 
-                var t = new UserSessionViewModel
+                var userSession = new UserSessionViewModel
                 {
                     Id = item.Id,
                     Upn = item.Upn,
-                    HostPoolName = arr[8],
-                    SessionHostName = arr[10],
-                    SessionId = int.Parse(arr[12]),
-                    SessionState = v.Properties.SessionState,
-                    ActiveDirectoryUserName = v.Properties.ActiveDirectoryUserName,
-                    ApplicationType = v.Properties.ApplicationType,
-                    CreateTime = v.Properties.CreateTime
+                    HostPoolName = ids[8],
+                    SessionHostName = ids[10],
+                    SessionId = int.Parse(ids[12]),
+                    SessionState = session.Properties.SessionState,
+                    ActiveDirectoryUserName = session.Properties.ActiveDirectoryUserName,
+                    ApplicationType = session.Properties.ApplicationType,
+                    CreateTime = session.Properties.CreateTime
                 };
 
 
-                if (!string.IsNullOrEmpty(item.Advanced)) t.Advanced = JsonConvert.DeserializeObject<UserSessionAdvanced>(item.Advanced);
+                if (!string.IsNullOrEmpty(item.Advanced)) userSession.Advanced = JsonConvert.DeserializeObject<UserSessionAdvanced>(item.Advanced);
 
-                return Ok(t);
+                return Ok(userSession);
             }
 
             return NotFound();

@@ -78,14 +78,11 @@ namespace Portal.Controllers
                 if (role >= RoleBasedAccessRole.SceneReaderAdviser) listOfScenes.Add(auth.Id);        // only the once with minimum right to change        
             }
 
-            var time = DateTime.UtcNow.Microsecond;
-            
             // Some calls per ip are blocked so that we have to wait 30 seconds, so we have to delay the calls in parallel
             await _semaphore.WaitAsync();
             try
             {
-                var storageAccounts = await AzureResources.GetStorageAccountShareUsagesAsync(listOfScenes, null, false, true, _logger);
-                return storageAccounts;
+                return await AzureResources.GetStorageAccountShareUsagesAsync(listOfScenes, null, false, true, _logger);
             }
             finally
             {
@@ -202,8 +199,7 @@ namespace Portal.Controllers
                     return false;
                 }
 
-                var resultClose = await AzureResources.FileSharesOpenFileCloseAsync(sceneId, resourceId, share, handles, auth, _logger);
-                return resultClose;
+                return await AzureResources.FileSharesOpenFileCloseAsync(sceneId, resourceId, share, handles, auth, _logger);
             }
             finally
             {
@@ -241,8 +237,7 @@ namespace Portal.Controllers
                 return null;
             }
 
-            var handles = await AzureResources.FileSharesOpenFileGetListAsync(sceneId, resourceId, share, auth, _logger);
-            return handles;
+            return await AzureResources.FileSharesOpenFileGetListAsync(sceneId, resourceId, share, auth, _logger);
         }
 
         [HttpGet]
@@ -258,8 +253,7 @@ namespace Portal.Controllers
                 return null;
             }
 
-            var result = await Repository.HostPoolsOverviewWithConfigurationGetAsync(id);
-            return result;
+            return await Repository.HostPoolsOverviewWithConfigurationGetAsync(id);
         }
 
         [HttpGet]
@@ -275,8 +269,7 @@ namespace Portal.Controllers
                 return null;
             }
 
-            var result = await Repository.LocalHostPoolStatisticsGetAsync(Guid.Parse(id));
-            return result;
+            return await Repository.LocalHostPoolStatisticsGetAsync(Guid.Parse(id));
         }
 
         [HttpGet]
@@ -294,11 +287,9 @@ namespace Portal.Controllers
 
             await HydraShared.AuthenticationEngine.SceneLoadAsync(false);
             _logger.LogDebug($"Loading scenes. Current number of scenes: {HydraShared.AuthenticationEngine.AuthenticationScenes.Count}");
-            var hostPoolObj = await Repository.HostPoolEntityGetAsync(id);
-            var auth = AuthenticationScenes.FirstOrDefault(n => n.Enabled == true && n.Id == hostPoolObj.Scene);
-            var result = await AzureResources.IsNativeScalingEnabledAsync(hostPoolObj.ResourceId, auth, _logger);
-
-            return result;
+            var hostPool = await Repository.HostPoolEntityGetAsync(id);
+            var auth = AuthenticationScenes.FirstOrDefault(n => n.Enabled == true && n.Id == hostPool.Scene);
+            return await AzureResources.IsNativeScalingEnabledAsync(hostPool.ResourceId, auth, _logger);
         }
 
         IEnumerable<string> GetStrings()
@@ -324,8 +315,8 @@ namespace Portal.Controllers
                 // try find out
                 try
                 {
-                    string res = JsonConvert.SerializeObject(GetStrings());
-                    string res2 = JsonConvert.SerializeObject(GetStrings().ToList());
+                    JsonConvert.SerializeObject(GetStrings());
+                    JsonConvert.SerializeObject(GetStrings().ToList());
                 }
                 catch (Exception ex2)
                 {
@@ -385,7 +376,6 @@ namespace Portal.Controllers
             if (_notificationsMessageHandler.HostsConnected())
             {
                 // Get Details
-                DateTime start = DateTime.UtcNow;
                 Communication comm = new()
                 {
                     Type = CommunicationType.Information
@@ -523,7 +513,6 @@ namespace Portal.Controllers
                 // Get Details
                 List<Tuple<string, string>> hosts = _notificationsMessageHandler.GetHostsAndConnections().Where(n => n.Item1.StartsWith("/endpoints/")).ToList();
 
-                DateTime start = DateTime.UtcNow;
                 Communication comm = new()
                 {
                     Type = CommunicationType.EndpointInformation
@@ -584,14 +573,14 @@ namespace Portal.Controllers
                     Content = "-2"                                                      // Full CU, not hydra, we need to increase could break compatibility
                 };
 
-                var r = await _notificationsMessageHandler.RequestAnswerAsync(sessionHostPath, comm);
-                if (r.Success)
+                var result = await _notificationsMessageHandler.RequestAnswerAsync(sessionHostPath, comm);
+                if (result.Success)
                 {
-                    return new ContentResult() { Content = JsonConvert.SerializeObject(r), StatusCode = 200 };
+                    return new ContentResult() { Content = JsonConvert.SerializeObject(result), StatusCode = 200 };
                 }
                 else
                 {
-                    return new ContentResult() { Content = r.Message, StatusCode = 400 };
+                    return new ContentResult() { Content = result.Message, StatusCode = 400 };
                 }
             }
             else

@@ -82,8 +82,7 @@ namespace Portal.Controllers
                 
                 // Otherwise the request stays open until the queued action finishes, and that
                 // result is returned.
-                var result = await WaitForCompletion(action);
-                return result;
+                return await WaitForCompletion(action);
             }
         }
 
@@ -157,8 +156,7 @@ namespace Portal.Controllers
                 if (asyncMode)
                     return new ContentResult { Content = action.Id.ToString(), StatusCode = 202 };
 
-                var result = await WaitForCompletion(action);
-                return result;
+                return await WaitForCompletion(action);
             }
         }
 
@@ -227,8 +225,7 @@ namespace Portal.Controllers
                 if (asyncMode)
                     return new ContentResult { Content = action.Id.ToString(), StatusCode = 202 };
 
-                var result = await WaitForCompletion(action);
-                return result;
+                return await WaitForCompletion(action);
             }
         }
 
@@ -318,8 +315,7 @@ namespace Portal.Controllers
                 if (asyncMode)
                     return new ContentResult { Content = action.Id.ToString(), StatusCode = 202 };
 
-                var result = await WaitForCompletion(action);
-                return result;
+                return await WaitForCompletion(action);
             }
         }
 

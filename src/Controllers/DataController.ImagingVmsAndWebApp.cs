@@ -24,10 +24,10 @@ public partial class DataController : ControllerBase
     public async Task<IEnumerable<ResourceGraphClass.VmImagingInfoClass>?>  GetVMSForImagingInfoScene(Guid id)
     {
         var user = await WebAuthenticationHelper.GetCurrentUserAsync(this._httpContext, this._graphServiceClient);
-        var r = await user.GetAccessRoleBySceneIdAsync(id);
-        // The role is compared as a number, so every role whose value is 210 or more may list
-        // imaging info for the scene; lower roles get 401 and a null body.
-        if ((int) r < 210)
+        var role = await user.GetAccessRoleBySceneIdAsync(id);
+        // Roles are compared by their order, so Editor and every role above it may list imaging
+        // info for the scene; lower roles get 401 and a null body.
+        if (role < HydraShared.Entities.RoleBasedAccessRole.Editor)
         {
             this.HttpContext.Response.StatusCode = 401;
             return null;
@@ -35,15 +35,13 @@ public partial class DataController : ControllerBase
 
         // FirstOrDefault returns null when no scene has this id, and that null goes straight to
         // ResourceGraphClass.
-        var tmp =
+        var scene =
             AuthenticationEngine.AuthenticationScenes.FirstOrDefault(a=> a.Id == id);
         var resourceObject =
-            new ResourceGraphClass(tmp,
+            new ResourceGraphClass(scene,
                 this._logger);
 
-        var images =
-            await resourceObject.GetVmForImagingInfo();
-        return images;
+        return await resourceObject.GetVmForImagingInfo();
     }
 
     /// <summary>
@@ -80,7 +78,7 @@ public partial class DataController : ControllerBase
                 uri = AzureAuthorityHosts.AzureGovernment;
             // The authority host must match the cloud, or token requests go to the wrong sign-in
             // endpoint.
-            var c = new DefaultAzureCredentialOptions
+            var credentialOptions = new DefaultAzureCredentialOptions
             {
                 AuthorityHost = uri
             };
@@ -97,7 +95,7 @@ public partial class DataController : ControllerBase
             {
                 
                 subscriptionGuidString = subscriptionGuidString.Split("+")[0];
-                if (!Guid.TryParse(subscriptionGuidString, out var guidOutput))
+                if (!Guid.TryParse(subscriptionGuidString, out _))
                 {
                     subscriptionGuidString = null;
                 }
@@ -108,28 +106,28 @@ public partial class DataController : ControllerBase
             }
 
             SubscriptionResource subscription = null;
-            ArmClient defaultCredientialOptions;
+            ArmClient armClient;
             // With no usable subscription id, the ArmClient picks the default subscription visible
             // to the credential, which may not be the one hosting this app if the identity can see
             // several.
             if (subscriptionGuidString is null)
             {
-                defaultCredientialOptions =
+                armClient =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), null, AuthenticationEngine.ArmOptions());
+                            DefaultAzureCredential(credentialOptions), null, AuthenticationEngine.ArmOptions());
                 subscription =
-                    await defaultCredientialOptions
+                    await armClient
                         .GetDefaultSubscriptionAsync();
             }
             else
             {
-                defaultCredientialOptions =
+                armClient =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), subscriptionGuidString, AuthenticationEngine.ArmOptions());
+                            DefaultAzureCredential(credentialOptions), subscriptionGuidString, AuthenticationEngine.ArmOptions());
                 subscription =
-                    await defaultCredientialOptions.GetSubscriptionResource(
+                    await armClient.GetSubscriptionResource(
                         SubscriptionResource
                             .CreateResourceIdentifier(subscriptionGuidString)).GetAsync();
             }
@@ -164,7 +162,7 @@ public partial class DataController : ControllerBase
             // GetAsync throws if the site does not exist or the identity lacks read access; the
             // catch turns that into a 400.
             var result = 
-                await defaultCredientialOptions.GetWebSiteResource(new ResourceIdentifier(resourceIdString)).GetAsync();
+                await armClient.GetWebSiteResource(new ResourceIdentifier(resourceIdString)).GetAsync();
           
           
             var website = result.Value;
@@ -214,7 +212,7 @@ public partial class DataController : ControllerBase
                 uri = AzureAuthorityHosts.AzureGermany;
             else if (string.Equals(cloud, "AzureUSGovernment", StringComparison.CurrentCultureIgnoreCase))
                 uri = AzureAuthorityHosts.AzureGovernment;
-            var c = new DefaultAzureCredentialOptions
+            var credentialOptions = new DefaultAzureCredentialOptions
             {
                 AuthorityHost = uri
             };
@@ -228,7 +226,7 @@ public partial class DataController : ControllerBase
             {
                 
                 subscriptionGuidString = subscriptionGuidString.Split("+")[0];
-                if (!Guid.TryParse(subscriptionGuidString, out var guidOutput))
+                if (!Guid.TryParse(subscriptionGuidString, out _))
                 {
                     subscriptionGuidString = null;
                 }
@@ -239,25 +237,25 @@ public partial class DataController : ControllerBase
             }
 
             SubscriptionResource subscription = null;
-            ArmClient defaultCredientialOptions;
+            ArmClient armClient;
             if (subscriptionGuidString is null)
             {
-                defaultCredientialOptions =
+                armClient =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), null, AuthenticationEngine.ArmOptions());
+                            DefaultAzureCredential(credentialOptions), null, AuthenticationEngine.ArmOptions());
                 subscription =
-                    await defaultCredientialOptions
+                    await armClient
                         .GetDefaultSubscriptionAsync();
             }
             else
             {
-                defaultCredientialOptions =
+                armClient =
                     new ArmClient(
                         new
-                            DefaultAzureCredential(c), subscriptionGuidString, AuthenticationEngine.ArmOptions());
+                            DefaultAzureCredential(credentialOptions), subscriptionGuidString, AuthenticationEngine.ArmOptions());
                 subscription =
-                    await defaultCredientialOptions.GetSubscriptionResource(
+                    await armClient.GetSubscriptionResource(
                         SubscriptionResource
                             .CreateResourceIdentifier(subscriptionGuidString)).GetAsync();
             }
@@ -285,13 +283,12 @@ public partial class DataController : ControllerBase
            
             
             var result =
-                await defaultCredientialOptions.GetWebSiteResource(new ResourceIdentifier(resourceIdString)).GetAsync();
+                await armClient.GetWebSiteResource(new ResourceIdentifier(resourceIdString)).GetAsync();
             
             
             this._logger.LogInformation("Syncing application",
                 _category: "Update");
-            var cloudDisplay = uri.ToString();
-            this._logger.LogInformation("Azure Cloud: "+cloudDisplay,
+            this._logger.LogInformation("Azure Cloud: "+uri,
                 _category: "Update");
           
             var website = result.Value;

@@ -127,8 +127,8 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         }
 
         // Running Queries
-        var t = new ResourceGraphClass(auth, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query1);
-        var ti = new ResourceGraphClass(auth, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query2);
+        var resourcesTask = new ResourceGraphClass(auth, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query1);
+        var imagesFromVmTask = new ResourceGraphClass(auth, _logger).QueryResourceGraph<GeneralResourceClassSimple>(query2);
         // vmSizes stays null for HCI. The branches below keep it out of Task.WhenAll and skip
         // awaiting it.
         Task<List<VmSize>> vmSizes = null;
@@ -139,16 +139,16 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
 
         if (isHci)
         {
-            await Task.WhenAll(rgsT, t, ti);
+            await Task.WhenAll(rgsT, resourcesTask, imagesFromVmTask);
         }
         else
         {
-            await Task.WhenAll(rgsT, t, vmSizes, ti);
+            await Task.WhenAll(rgsT, resourcesTask, vmSizes, imagesFromVmTask);
         }
 
         // A null result from either query is treated as empty.
-        var resGraph = await t ?? new List<GeneralResourceClassSimple>();
-        var resGraphImageFromVm = await ti ?? new List<GeneralResourceClassSimple>();
+        var resGraph = await resourcesTask ?? new List<GeneralResourceClassSimple>();
+        var resGraphImageFromVm = await imagesFromVmTask ?? new List<GeneralResourceClassSimple>();
         var vmSizesR = (isHci ? new List<VmSize>() : await vmSizes);
         var rgs = await rgsT;
 
@@ -172,22 +172,22 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         }
 
         // LogAnalyticsWorkspaces
-        foreach (var n in resGraph.Where(n => n.Type.Contains("workspaces", System.StringComparison.CurrentCultureIgnoreCase)))
+        foreach (var workspace in resGraph.Where(n => n.Type.Contains("workspaces", System.StringComparison.CurrentCultureIgnoreCase)))
         {
             rolloutResources.LogAnalyticsWorkspaces.Add(new GeneralResourceClassSimple
             {
-                Name = n.Name,
-                Id = n.Id
+                Name = workspace.Name,
+                Id = workspace.Id
             });
         }
 
         // DataCollectionRules
-        foreach (var n in resGraph.Where(n => n.Type.Contains("datacollectionrules", System.StringComparison.CurrentCultureIgnoreCase)))
+        foreach (var rule in resGraph.Where(n => n.Type.Contains("datacollectionrules", System.StringComparison.CurrentCultureIgnoreCase)))
         {
             rolloutResources.DataCollectionRules.Add(new GeneralResourceClassSimple
             {
-                Name = n.Name + " (" + Tools.Az.GetResourceGroupFromId(n.Id) + ")",
-                Id = n.Id
+                Name = rule.Name + " (" + Tools.Az.GetResourceGroupFromId(rule.Id) + ")",
+                Id = rule.Id
             });
         }
 
@@ -275,18 +275,18 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         }
 
         // KeyVaults
-        foreach (var diskenc in resGraph.Where(n => n.Type.Equals("microsoft.keyvault/vaults", System.StringComparison.CurrentCultureIgnoreCase)))
+        foreach (var keyVault in resGraph.Where(n => n.Type.Equals("microsoft.keyvault/vaults", System.StringComparison.CurrentCultureIgnoreCase)))
         {
             rolloutResources.KeyVaults.Add(new GeneralResourceClassSimple
             {
-                Name = diskenc.Name,
-                Id = diskenc.Id,
-                Description = diskenc.Description
+                Name = keyVault.Name,
+                Id = keyVault.Id,
+                Description = keyVault.Description
             });
         }
 
         // ImagesFromVm
-        foreach (var image in resGraphImageFromVm.Where(n => true))
+        foreach (var image in resGraphImageFromVm)
         {
             rolloutResources.ImagesFromVm.Add(new GeneralResourceClassSimple
             {
@@ -304,19 +304,19 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
             // Query1 sorts by Name, which starts with the image name, so the versions of one image
             // arrive together. This lets a single pass compare each entry with the previous image
             // id.
-            var id4c = Tools.Az.GetPartsOfId(image.Id, 10);
-            if (!string.Equals(imageIdPrev, id4c, StringComparison.CurrentCultureIgnoreCase))
+            var imageId = Tools.Az.GetPartsOfId(image.Id, 10);
+            if (!string.Equals(imageIdPrev, imageId, StringComparison.CurrentCultureIgnoreCase))
             {
                 // Each new image gets one "Newest" entry. Its Id is the image id, not a version
                 // id, and it is added ahead of the image's concrete versions.
-                var x = image.Name.Split(" ")[0] + " - Newest";
+                var latestName = image.Name.Split(" ")[0] + " - Newest";
                 rolloutResources.ImageVersions.Add(new GeneralResourceClassSimple
                 {
-                    Name = x,
-                    Id = id4c,
+                    Name = latestName,
+                    Id = imageId,
                     Description = image.Description
                 });
-                imageIdPrev = id4c;
+                imageIdPrev = imageId;
             }
             rolloutResources.ImageVersions.Add(new GeneralResourceClassSimple
             {
@@ -327,13 +327,13 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         }
 
         // VmSizes
-        var vmsizesT = new List<ViewRolloutResources.VmSizeResource>();
+        var vmSizesAvailable = new List<ViewRolloutResources.VmSizeResource>();
         foreach (var vmsize in vmSizesR.OrderBy(n => n.name))
         {
-            var x = vmsize.name.Replace("Standard_", "");
-            if (!string.IsNullOrEmpty(x))
+            var vmSizeString = vmsize.name.Replace("Standard_", "");
+            if (!string.IsNullOrEmpty(vmSizeString))
             {
-                if (x.StartsWith("Basic"))
+                if (vmSizeString.StartsWith("Basic"))
                 {
                     // Basic sizes get an empty sort key, so they are listed before every other
                     // family once the list is ordered by Family.
@@ -345,25 +345,25 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
                     // core count padded to eight digits so the family sorts by cores as text.
                     // Example: "D4s_v5" with 4 cores becomes "Ds_v" + "00000004", and "D16s_v5"
                     // with 16 cores becomes "Ds_v00000016", which sorts after it.
-                    vmsize.Sort = $"{x.Replace("0", "").Replace("8", "").Replace("9", "").Replace("1", "").Replace("2", "").Replace("3", "").Replace("4", "").Replace("5", "").Replace("6", "").Replace("7", "")}{vmsize.numberOfCores:D8}";
+                    vmsize.Sort = $"{vmSizeString.Replace("0", "").Replace("8", "").Replace("9", "").Replace("1", "").Replace("2", "").Replace("3", "").Replace("4", "").Replace("5", "").Replace("6", "").Replace("7", "")}{vmsize.numberOfCores:D8}";
                 }
             }
 
-            var x3 = "";
+            var confidentialSuffix = "";
             // Flags confidential sizes such as "DC4as_v5" or "EC8ads_v5". It only tests the name
             // and does not ask Azure for capabilities.
-            var x2 = Regex.IsMatch(x, "[DE]C\\d+(?:as|ads)_v5", RegexOptions.IgnoreCase);
-            if (x2)
+            var isConfidential = Regex.IsMatch(vmSizeString, "[DE]C\\d+(?:as|ads)_v5", RegexOptions.IgnoreCase);
+            if (isConfidential)
             {
-                x3 = ", Confidential VM";
+                confidentialSuffix = ", Confidential VM";
             }
             // Fixed-width padding keeps the labels lined up in a monospaced list. Example: 16384
             // MB gives "GB-Ram:   16". The integer division drops any remainder, so 1536 MB shows
             // as 1.
-            x = x.PadRight(16, ' ') + "(Cores: " + vmsize.numberOfCores.ToString().PadLeft(3, ' ') + ",GB-Ram: " + ((int)(vmsize.memoryInMB / 1024)).ToString().PadLeft(4, ' ') + x3 + ")";
-            vmsizesT.Add(new ViewRolloutResources.VmSizeResource
+            vmSizeString = vmSizeString.PadRight(16, ' ') + "(Cores: " + vmsize.numberOfCores.ToString().PadLeft(3, ' ') + ",GB-Ram: " + (vmsize.memoryInMB / 1024).ToString().PadLeft(4, ' ') + confidentialSuffix + ")";
+            vmSizesAvailable.Add(new ViewRolloutResources.VmSizeResource
             {
-                Name = x,
+                Name = vmSizeString,
                 Cores = vmsize.numberOfCores,
                 MemoryGb = vmsize.memoryInMB / 1024,
                 Id = vmsize.name,
@@ -372,7 +372,7 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         }
         // The final order is by Family only; sizes with equal keys keep the name order from the
         // loop above, because LINQ OrderBy is a stable sort.
-        rolloutResources.VmSizes = vmsizesT.OrderBy(n => n.Family).ToList();
+        rolloutResources.VmSizes = vmSizesAvailable.OrderBy(n => n.Family).ToList();
 
         return rolloutResources;
     }
@@ -519,7 +519,6 @@ type =~ ""microsoft.insights/datacollectionrules"") | project Name=name, Id=id, 
         // SceneResourceSave action, and the request waits for that action to complete.
         await Repository.ActionSetOrUpdateAsync(action);
 
-        var result = await WaitForCompletion(action);
-        return result;
+        return await WaitForCompletion(action);
     }
 }

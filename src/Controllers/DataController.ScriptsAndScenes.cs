@@ -34,10 +34,10 @@ namespace Portal.Controllers
             switch (scriptAction.ToLower())
             {
                 case "delete":
-                    var own = await HydraShared.Entities.Repository.SystemStateGlobalConfigGetInterval();
+                    var globalConfig = await HydraShared.Entities.Repository.SystemStateGlobalConfigGetInterval();
                     // When host pool administrators are not allowed to manage scripts, only a
                     // global Owner gets past this check.
-                    if ((!own.ScriptCollectionAllowHostPoolAdmins) && ((int)userRole < (int)HydraShared.Entities.RoleBasedAccessRole.Owner))
+                    if ((!globalConfig.ScriptCollectionAllowHostPoolAdmins) && (userRole < HydraShared.Entities.RoleBasedAccessRole.Owner))
                         return new ContentResult() { Content = "Access denied", StatusCode = 401 };
 
                     // Check if the scene is set for allow host pool administrators to access
@@ -46,7 +46,7 @@ namespace Portal.Controllers
                     // session host administrator rights in the scene that owns the script. A
                     // missing script is refused here with 401 rather than reaching the 500 path
                     // below.
-                    if (sysState.ScriptCollectionAllowHostPoolAdmins == true && (int)userRole < (int)HydraShared.Entities.RoleBasedAccessRole.Owner)
+                    if (sysState.ScriptCollectionAllowHostPoolAdmins == true && userRole < HydraShared.Entities.RoleBasedAccessRole.Owner)
                     {
                         var web = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
                         var sceneIds = await web.GetSceneIdsWithPermissionOrHigherAsync(HydraShared.Entities.RoleBasedAccessRole.AvdSessionHostsAdministrator);
@@ -64,7 +64,7 @@ namespace Portal.Controllers
                 case "sync":
                     // Sync is limited to global Owners, whatever the host pool administrator
                     // setting says.
-                    if ((int)userRole < (int)HydraShared.Entities.RoleBasedAccessRole.Owner)
+                    if (userRole < HydraShared.Entities.RoleBasedAccessRole.Owner)
                         return new ContentResult() { Content = "Access denied", StatusCode = 401 };
                     action.Type =  HydraShared.Entities.ActionType.ScriptSync;
                     break;
@@ -129,8 +129,7 @@ namespace Portal.Controllers
             // decides the response from how that action ends.
             await HydraShared.Entities.Repository.ActionSetOrUpdateAsync(action);
 
-            var result = await WaitForCompletion(action);
-            return result;
+            return await WaitForCompletion(action);
         }
 
 
@@ -146,7 +145,7 @@ namespace Portal.Controllers
             HydraShared.Entities.SystemStateGlobalConfig sysState = await HydraShared.Entities.Repository.SystemStateGlobalConfigGetInterval();
             // When host pool administrators are not allowed, non-Owners are refused before the
             // body is read. When they are allowed, the scene checks below apply instead.
-            if (sysState.ScriptCollectionAllowHostPoolAdmins == false && (int)userRole < (int)HydraShared.Entities.RoleBasedAccessRole.Owner)
+            if (sysState.ScriptCollectionAllowHostPoolAdmins == false && userRole < HydraShared.Entities.RoleBasedAccessRole.Owner)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
                 return null;
@@ -246,8 +245,7 @@ namespace Portal.Controllers
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
             // This endpoint checks the role with the all-resource variant of the lookup, unlike
             // the other scene endpoints below.
-            var role = await webUser.GetAccessRoleBySceneIdForAllResourceAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdForAllResourceAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader) {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
                 return null;
@@ -312,8 +310,7 @@ resourcecontainers
             foreach (var scene in scenes)
             {
                 var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-                var role = await webUser.GetAccessRoleBySceneIdAsync(scene.Id);
-                var userRole = role;
+                var userRole = await webUser.GetAccessRoleBySceneIdAsync(scene.Id);
                 if (scene.Enabled && userRole >= HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
                     viewScenes.Add(new ViewScene() { Id = scene.Id, DisplayName = scene.DisplayName });
             }
@@ -326,8 +323,7 @@ resourcecontainers
         public async Task<IEnumerable<HydraShared.AzResResourceGroups>> ScenesResourceGroups([FromRoute] Guid id)
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
@@ -346,8 +342,7 @@ resourcecontainers
 | join kind= leftouter  (ResourceContainers | where type =~'microsoft.resources/subscriptions' | project SubscriptionName=name, subscriptionId) on subscriptionId
 | project Name=name, SubscriptionId=subscriptionId, SubscriptionName, Id=strcat(""/subscriptions/"",subscriptionId,""/resourceGroups/"",name) | order by Name asc";
 
-            var returnValues = await clsResourceGraph.QueryResourceGraph<HydraShared.AzResResourceGroups>(kql);
-            return returnValues;
+            return await clsResourceGraph.QueryResourceGraph<HydraShared.AzResResourceGroups>(kql);
         }
 
         [HttpGet]
@@ -355,8 +350,7 @@ resourcecontainers
         public async Task<IEnumerable<HydraShared.AzResGalleryImages>> ScenesGalleryImages([FromRoute] Guid id)
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
@@ -375,8 +369,7 @@ resourcecontainers
 | extend name=iff(tags['AVD.TestImage']!='1',name,strcat(name,' (Test)'))
 | project Name=name, SubscriptionId=subscriptionId, SubscriptionName, Id=id,HyperV=properties.hyperVGeneration | order by Name asc";
 
-            var returnValues = await clsResourceGraph.QueryResourceGraph<HydraShared.AzResGalleryImages>(kql);
-            return returnValues;
+            return await clsResourceGraph.QueryResourceGraph<HydraShared.AzResGalleryImages>(kql);
         }
 
         [HttpGet]
@@ -384,8 +377,7 @@ resourcecontainers
         public async Task<IEnumerable<HydraShared.AzResCustomLocations>> ScenesCustomlocations([FromRoute] Guid id)
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
@@ -401,8 +393,7 @@ resourcecontainers
 | project Id=id, Name=name, DisplayName=properties.displayName, HostResourceId=properties.hostResourceId, NameSpace=properties.nameSpace
 | order by Name";
 
-            var returnValues = await clsResourceGraph.QueryResourceGraph<HydraShared.AzResCustomLocations>(kql);
-            return returnValues;
+            return await clsResourceGraph.QueryResourceGraph<HydraShared.AzResCustomLocations>(kql);
         }
 
         [HttpGet]
@@ -410,8 +401,7 @@ resourcecontainers
         public async Task<IEnumerable<HydraShared.Entities.Scene>> Scenes()
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(Guid.Empty);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(Guid.Empty);
             // The full scene list needs the Owner role at the global scope (empty scene id).
             // Per-scene roles do not grant it.
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.Owner)
@@ -420,8 +410,7 @@ resourcecontainers
                 return null;
             }
 
-            var scenes = await HydraShared.Entities.Repository.ScenesGetAsync(true);
-            return scenes;
+            return await HydraShared.Entities.Repository.ScenesGetAsync(true);
         }
 
 
@@ -430,8 +419,7 @@ resourcecontainers
         public async Task<IEnumerable<HydraShared.RestAzureSubscription>> Subscriptions([FromRoute] Guid id)
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
@@ -443,8 +431,7 @@ resourcecontainers
             await HydraShared.AuthenticationEngine.SceneLoadAsync();
             _logger.LogDebug($"Loading scenes. Current number of scenes: {HydraShared.AuthenticationEngine.AuthenticationScenes.Count}");
             var scene = HydraShared.AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => (n.Enabled) && n.Id==id);
-            var subscriptions = await HydraShared.AzureResources.SubscriptionsListAsync(scene, _logger);
-            return subscriptions;
+            return await HydraShared.AzureResources.SubscriptionsListAsync(scene, _logger);
         }
 
         [HttpGet]
@@ -452,8 +439,7 @@ resourcecontainers
         public async Task<IEnumerable<ViewNetwork>> Networks([FromRoute] Guid id)
         {
             var webUser = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            var role = await webUser.GetAccessRoleBySceneIdAsync(id);
-            var userRole = role;
+            var userRole = await webUser.GetAccessRoleBySceneIdAsync(id);
             if (userRole < HydraShared.Entities.RoleBasedAccessRole.AvdMonitoringReader)
             {
                 HttpContext.Response.StatusCode = 401; // Unauthorized
@@ -480,8 +466,7 @@ resourcecontainers
 | order by Name";
 
             // Both network kinds are returned in one list ordered by display name.
-            var elements = await new HydraShared.ResourceGraphClass(scene, _logger).QueryResourceGraph<ViewNetwork>(kql);
-            return elements;
+            return await new HydraShared.ResourceGraphClass(scene, _logger).QueryResourceGraph<ViewNetwork>(kql);
         }
 
 

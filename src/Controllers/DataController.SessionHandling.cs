@@ -41,8 +41,8 @@ namespace Portal.Controllers
 
 
                 // need access to parent hostpool to check permissions
-                var hp = await (await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient)).GetAccessRoleByHostPoolIdAsync(session.HostPoolId);
-                if (hp < RoleBasedAccessRole.SessionHostHandler)
+                var hpRole = await (await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient)).GetAccessRoleByHostPoolIdAsync(session.HostPoolId);
+                if (hpRole < RoleBasedAccessRole.SessionHostHandler)
                 {
                     return new ContentResult
                     {
@@ -52,9 +52,9 @@ namespace Portal.Controllers
                 }
 
                 // get session host
-                var hostHost = await Repository.SessionHostEntityGetAsync(session.Scene, session.SessionHostResourceId);
+                var sessionHost = await Repository.SessionHostEntityGetAsync(session.Scene, session.SessionHostResourceId);
 
-                var vmResourceId = hostHost?.VmResourceId;
+                var vmResourceId = sessionHost?.VmResourceId;
                 if (string.IsNullOrEmpty(vmResourceId))
                 {
                     return new ContentResult
@@ -120,8 +120,8 @@ namespace Portal.Controllers
             if (session != null)
             {
                 // need access to parent hostpool to check permissions
-                var hp = await (await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient)).GetAccessRoleByHostPoolIdAsync(session.HostPoolId);
-                if (hp < RoleBasedAccessRole.SessionHostHandler)
+                var hpRole = await (await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient)).GetAccessRoleByHostPoolIdAsync(session.HostPoolId);
+                if (hpRole < RoleBasedAccessRole.SessionHostHandler)
                 {
                     return new ContentResult
                     {
@@ -131,9 +131,9 @@ namespace Portal.Controllers
                 }
 
                 // get session host
-                var hostHost = await Repository.SessionHostEntityGetAsync(session.Scene, session.SessionHostResourceId);
+                var sessionHost = await Repository.SessionHostEntityGetAsync(session.Scene, session.SessionHostResourceId);
 
-                var vmResourceId = hostHost?.VmResourceId;
+                var vmResourceId = sessionHost?.VmResourceId;
                 if (string.IsNullOrEmpty(vmResourceId))
                 {
                     return new ContentResult
@@ -181,22 +181,22 @@ namespace Portal.Controllers
 
             List<UserSessionViewModel> userSessions = new List<UserSessionViewModel>();
 
-            // A route value that is not a Guid leaves g as Guid.Empty, which is passed to the
+            // A route value that is not a Guid leaves hostPoolId as Guid.Empty, which is passed to the
             // repository as is.
-            Guid g = Guid.Empty;
-            Guid.TryParse(id, out g);
-            var userSessionsEntity = await Repository.UserSessionsOverviewGetAsync(g);
+            Guid hostPoolId = Guid.Empty;
+            Guid.TryParse(id, out hostPoolId);
+            var userSessionsEntity = await Repository.UserSessionsOverviewGetAsync(hostPoolId);
 
             var user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
             if (userSessionsEntity != null)
                 foreach (var userSessionEntity in userSessionsEntity)
                 {
                     // run through all and sort out who should see it
-                    var hp = await user.GetAccessRoleByHostPoolIdAsync(userSessionEntity.HostPoolId);
+                    var hpRole = await user.GetAccessRoleByHostPoolIdAsync(userSessionEntity.HostPoolId);
                     // Each session is filtered by the caller's role on its own host pool, so one
                     // response can mix pools with different roles, and sessions in pools where the
                     // caller is below HostPoolReader are left out silently.
-                    if (hp >= RoleBasedAccessRole.HostPoolReader)
+                    if (hpRole >= RoleBasedAccessRole.HostPoolReader)
                     {
                         var userSession = JsonConvert.DeserializeObject<HydraShared.V2.UserSession>(userSessionEntity.Resource);
                         // Fixed segment positions are assumed: segment 8 is the host pool name, 10
@@ -204,7 +204,7 @@ namespace Portal.Controllers
                         // resource id must have at least 13 segments.
                         var splittedResource = userSessionEntity.ResourceId.Split("/");
 
-                        var u = new UserSessionViewModel
+                        var userSessionView = new UserSessionViewModel
                         {
                             Id = userSessionEntity.Id,
                             HpId = userSessionEntity.HostPoolId,
@@ -221,23 +221,23 @@ namespace Portal.Controllers
                         // Advanced is optional stored JSON; without it VmResourceId is unknown and
                         // the socket flag stays false.
                         if (!string.IsNullOrEmpty(userSessionEntity.Advanced))
-                            u.Advanced = JsonConvert.DeserializeObject<UserSessionAdvanced>(userSessionEntity.Advanced);
+                            userSessionView.Advanced = JsonConvert.DeserializeObject<UserSessionAdvanced>(userSessionEntity.Advanced);
 
                         // Readers may see sessions but not the live process view, so the socket
                         // flag is only computed for SessionHostHandler and above; a missing
                         // VmResourceId also forces false.
-                        if (string.IsNullOrEmpty(u?.Advanced?.VmResourceId) || (hp < RoleBasedAccessRole.SessionHostHandler))
+                        if (string.IsNullOrEmpty(userSessionView?.Advanced?.VmResourceId) || (hpRole < RoleBasedAccessRole.SessionHostHandler))
                         {
-                            u.VmWinSockAvailable = false;
+                            userSessionView.VmWinSockAvailable = false;
                         }
                         else
                         {
                             // True only while the host currently has a live socket registered with
                             // the notification handler; this can change between listing and use.
-                            u.VmWinSockAvailable = _notificationsMessageHandler.HostExist(u.Advanced.VmResourceId);
+                            userSessionView.VmWinSockAvailable = _notificationsMessageHandler.HostExist(userSessionView.Advanced.VmResourceId);
                         }
 
-                        userSessions.Add(u);
+                        userSessions.Add(userSessionView);
                     }
                 }
 
@@ -398,9 +398,7 @@ namespace Portal.Controllers
                 }
                 else
                 {
-                    var result = await WaitForCompletion(action);
-
-                    return result;
+                    return await WaitForCompletion(action);
                 }
 
             }
@@ -777,10 +775,10 @@ namespace Portal.Controllers
         {
             // Guid.Parse throws on a malformed id, so this endpoint fails with an exception rather
             // than a 400.
-            Guid g = Guid.Parse(id);
+            Guid sessionId = Guid.Parse(id);
             var action = new HydraShared.Entities.Action()
             {
-                TargetId = g,
+                TargetId = sessionId,
                 CreatedFrom = (await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient)).Upn
             };
 
@@ -915,9 +913,7 @@ namespace Portal.Controllers
                 await Repository.ActionSetOrUpdateAsync(action);
                 // User session actions always wait for completion; the mode header is not read
                 // here.
-                var result = await WaitForCompletion(action);
-
-                return result;
+                return await WaitForCompletion(action);
             }
         }
 
@@ -938,27 +934,27 @@ namespace Portal.Controllers
 
             var rbacsView = new List<RoleBasedAccessView>();
 
-            foreach (var r in rbacs)
+            foreach (var rbac in rbacs)
             {
-                var r2 = new RoleBasedAccessView
+                var rbacView = new RoleBasedAccessView
                 {
-                    Id = r.Id,
-                    GroupId = r.GroupId,
-                    Role = r.Role,
-                    SceneId = r.SceneId,
+                    Id = rbac.Id,
+                    GroupId = rbac.GroupId,
+                    Role = rbac.Role,
+                    SceneId = rbac.SceneId,
 
-                    UpnOrGroupName = r.UpnOrGroupName,
+                    UpnOrGroupName = rbac.UpnOrGroupName,
 
-                    HostPoolId = r.HostPoolId,
-                    Note = r.Note,
+                    HostPoolId = rbac.HostPoolId,
+                    Note = rbac.Note,
 
-                    SceneHpIdf = r.SceneId.ToString().ToLower() + ";" + r.HostPoolId.ToString().ToLower()
+                    SceneHpIdf = rbac.SceneId.ToString().ToLower() + ";" + rbac.HostPoolId.ToString().ToLower()
                 };
 
-                if (r2.GroupId != Guid.Empty)
-                    r2.UpnOrGroupName = r2.GroupId.ToString();
+                if (rbacView.GroupId != Guid.Empty)
+                    rbacView.UpnOrGroupName = rbacView.GroupId.ToString();
 
-                rbacsView.Add(r2);
+                rbacsView.Add(rbacView);
             }
 
             return rbacsView;

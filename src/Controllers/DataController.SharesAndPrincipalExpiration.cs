@@ -29,9 +29,9 @@ public partial class DataController : ControllerBase
     public async Task<ContentResult> AzResourceAutomationDeleteConfigurationShare([FromRoute] Guid id, [FromRoute] string resourceId64)
     {
         var currentUser = await GetCurrentUserAsync(_httpContext, _graphServiceClient);
-        var roleHostPool = await currentUser.GetAccessRoleBySceneIdAsync(id);
+        var sceneRole = await currentUser.GetAccessRoleBySceneIdAsync(id);
         // Deleting the share needs at least the Manages role on the scene.
-        if (roleHostPool < RoleBasedAccessRole.Manages)
+        if (sceneRole < RoleBasedAccessRole.Manages)
             return new ContentResult { Content = $"Access denied", StatusCode = 401 };
 
         var action = new Action() { Scene = id, CreatedFrom = (await GetCurrentUserAsync(_httpContext, _graphServiceClient)).Upn, ResourceId = resourceId64.DecodeFrom64(), ResourceType = ResourceType.StorageAccount };
@@ -40,17 +40,16 @@ public partial class DataController : ControllerBase
         action.Type = ActionType.ConfigurationShareDelete;
         using (var reader = new StreamReader(Request.Body))
         {
-            var aas = JsonConvert.DeserializeObject<AzResourceAutomation>(await reader.ReadToEndAsync());
+            var automation = JsonConvert.DeserializeObject<AzResourceAutomation>(await reader.ReadToEndAsync());
             // Scene, resource id and type come from the route and override whatever the request
             // body sent.
-            aas.ResourceId = resourceId64.DecodeFrom64();
-            aas.Scene = id;
-            aas.Type = AzResourceAutomationType.Shell;
-            action.Configuration = JsonConvert.SerializeObject(aas);
+            automation.ResourceId = resourceId64.DecodeFrom64();
+            automation.Scene = id;
+            automation.Type = AzResourceAutomationType.Shell;
+            action.Configuration = JsonConvert.SerializeObject(automation);
             // The action is queued first and then awaited; WaitForCompletion builds the response.
             await Repository.ActionSetOrUpdateAsync(action);
-            var actionResult = await WaitForCompletion(action);
-            return actionResult;
+            return await WaitForCompletion(action);
         }
     }
 
@@ -66,26 +65,26 @@ public partial class DataController : ControllerBase
         bool reminderSend = false;
         string message = "";
 
-        foreach (var n in AuthenticationScenes.Where(n => n.Enabled))
+        foreach (var scene in AuthenticationScenes.Where(n => n.Enabled))
         {
             // Slot 0 is the AAD application in AadTenantId; slots 1 to 5 are the resource
             // applications, all in ResTenantId.
-            for (int m = 0; m <= 5; m++)
+            for (int slot = 0; slot <= 5; slot++)
             {
-                var tenantId = m == 0 ? n.AadTenantId : n.ResTenantId;
+                var tenantId = slot == 0 ? scene.AadTenantId : scene.ResTenantId;
                 var appId = Guid.Empty;
-                if (m == 0)
-                    appId = n.AadApplicationId;
-                else if (m == 1)
-                    appId = n.ResApplicationId;
-                else if (m == 2)
-                    appId = n.ResApplication2Id;
-                else if (m == 3)
-                    appId = n.ResApplication3Id;
-                else if (m == 4)
-                    appId = n.ResApplication4Id;
-                else if (m == 5)
-                    appId = n.ResApplication5Id;
+                if (slot == 0)
+                    appId = scene.AadApplicationId;
+                else if (slot == 1)
+                    appId = scene.ResApplicationId;
+                else if (slot == 2)
+                    appId = scene.ResApplication2Id;
+                else if (slot == 3)
+                    appId = scene.ResApplication3Id;
+                else if (slot == 4)
+                    appId = scene.ResApplication4Id;
+                else if (slot == 5)
+                    appId = scene.ResApplication5Id;
 
                 if (appId == Guid.Empty)
                     continue;
@@ -113,7 +112,7 @@ public partial class DataController : ControllerBase
                         Application foundApplication = applications.Value[0];
 
                         // Check if password credentials will expire soon
-                        bool WillExpireSoon = false;
+                        bool willExpireSoon = false;
                         DateTimeOffset dateExpiring = DateTimeOffset.MinValue;
                         if (foundApplication?.PasswordCredentials != null)
                         {
@@ -127,15 +126,15 @@ public partial class DataController : ControllerBase
                                          && passwordCredential.EndDateTime.Value > DateTimeOffset.UtcNow
                                          && passwordCredential.EndDateTime.Value < DateTimeOffset.UtcNow.AddDays(Config.SpReminderDays))
                                 {
-                                    WillExpireSoon = true;
+                                    willExpireSoon = true;
                                     dateExpiring = passwordCredential.EndDateTime.Value;
                                 }
                             }
 
-                            if (WillExpireSoon)
+                            if (willExpireSoon)
                             {
                                 reminderSend = true;
-                                message = message + $"The service principal for {n.DisplayName} will expire soon ({dateExpiring:M}). Please create a new secret and update the configuration in Hydra to continue without issues.\n";
+                                message = message + $"The service principal for {scene.DisplayName} will expire soon ({dateExpiring:M}). Please create a new secret and update the configuration in Hydra to continue without issues.\n";
                             }
                         }
                         else
@@ -156,13 +155,13 @@ public partial class DataController : ControllerBase
         if (notAdded > 0 || checkedappIds > 0)
             message = message + $"\nPlease check that all secrets of service principals are not expiring the next time. Secrets are valid up to two years after creation. Please check all service principles in all tenants you added to Hydra and update them early.\n\nThis message will appear every {Config.SpReminderIntervalMonth} months as a reminder.";
 
-        var remindered = await Repository.LocalSpReminderGetAsync(currentUser.Upn);
+        var reminder = await Repository.LocalSpReminderGetAsync(currentUser.Upn);
 
         // The reminder row is refreshed, and the message kept, when a secret expires soon, when no
         // row exists for this user yet, or when the last reminder is older than
         // SpReminderIntervalMonth months; otherwise the whole message, including the expiry
         // warnings already built, is dropped.
-        if (reminderSend || String.IsNullOrEmpty(remindered.Upn) || remindered.LastReminded < DateTime.UtcNow.AddMonths(-Config.SpReminderIntervalMonth))
+        if (reminderSend || String.IsNullOrEmpty(reminder.Upn) || reminder.LastReminded < DateTime.UtcNow.AddMonths(-Config.SpReminderIntervalMonth))
             await Repository.LocalSpReminderAddAsync(currentUser.Upn);
         else
             message = "";
@@ -179,9 +178,9 @@ public partial class DataController : ControllerBase
             return null;
         }
 
-        string subscriptionId = resourceId64.DecodeFrom64();
+        string resourceId = resourceId64.DecodeFrom64();
         // The decoded resource id is reduced to the storage-account part of the id before use.
-        subscriptionId = Az.GetPartsOfId(subscriptionId, ResourceType.StorageAccount);
+        resourceId = Az.GetPartsOfId(resourceId, ResourceType.StorageAccount);
         var authenticationScene = AuthenticationScenes.FirstOrDefault(n => n.Id == sceneId);
         var currentUser = await GetCurrentUserAsync(_httpContext, _graphServiceClient);
         // If no scene matches sceneId, authenticationScene is null here and no role applies.
@@ -194,7 +193,6 @@ public partial class DataController : ControllerBase
             return null;
         }
 
-        var files = await FileSharesOpenFilesAsync(sceneId, subscriptionId, share, authenticationScene, _logger);
-        return files;
+        return await FileSharesOpenFilesAsync(sceneId, resourceId, share, authenticationScene, _logger);
     }
 }

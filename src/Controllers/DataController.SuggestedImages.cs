@@ -39,8 +39,8 @@ public partial class DataController : ControllerBase
     [Route("hostpools/{id}/rolloutResources/suggestedImages")]
     public async Task<List<GeneralResourceClassSimple>> RolloutResourcesSuggestedImagesOnly([FromRoute] Guid id)
     {
-        var authenticationHelper = await Portal.Models.WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-        var hostpoolAccessRole = await authenticationHelper.GetAccessRoleByHostPoolIdAsync(id);
+        var userWeb = await Portal.Models.WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
+        var hostpoolAccessRole = await userWeb.GetAccessRoleByHostPoolIdAsync(id);
         // Roles are ordered, so any role below Contributor is rejected.
         if (hostpoolAccessRole < HydraShared.Entities.RoleBasedAccessRole.Contributor)
         {
@@ -48,7 +48,7 @@ public partial class DataController : ControllerBase
             return null;
         }
         var currentConfig = await Repository.HostPoolsOverviewWithConfigurationGetAsync(id);
-        var rolloutIsStarted = false;
+        var isHci = false;
         // Any missing link in the configuration chain yields null, which is answered with 404
         // below.
         var imageResourceId = currentConfig?.Configuration?.RolloutConfiguration?.ImageResourceId;
@@ -61,8 +61,8 @@ public partial class DataController : ControllerBase
 
         // A subnet under the Azure Stack HCI provider short-circuits with an empty body and status
         // 200, unlike the 404 for a missing image source.
-        rolloutIsStarted = (currentConfig?.Configuration?.RolloutConfiguration?.SubNetResourceId ?? "").Contains("/providers/microsoft.azurestackhci/", StringComparison.InvariantCultureIgnoreCase);
-        if (rolloutIsStarted)
+        isHci = (currentConfig?.Configuration?.RolloutConfiguration?.SubNetResourceId ?? "").Contains("/providers/microsoft.azurestackhci/", StringComparison.InvariantCultureIgnoreCase);
+        if (isHci)
         {
             return null;
         }
@@ -84,10 +84,9 @@ public partial class DataController : ControllerBase
 
         var resourceGraph = new ResourceGraphClass(scene, _logger);
 
-        var resultCollection =
+        List<GeneralResourceClassSimple> existingImages =
             await resourceGraph.QueryResourceGraph<GeneralResourceClassSimple>(existingImageQuery);
-        List<GeneralResourceClassSimple> existingImages = resultCollection;
-        List<GeneralResourceClassSimple> oResult = new List<GeneralResourceClassSimple>();
+        List<GeneralResourceClassSimple> suggestedImages = new List<GeneralResourceClassSimple>();
         var latestVersion = "";
         // Gallery "Newest" entries are only built when the configured source is neither a VM nor a
         // managed image. The IndexOf checks here are case-sensitive, unlike the filters below.
@@ -107,32 +106,32 @@ public partial class DataController : ControllerBase
                     // word is the definition name. Selecting this entry targets the definition id
                     // rather than a fixed version.
                     var latestName = image.Name.Split(" ")[0] + " - Newest";
-                    oResult.Add(new GeneralResourceClassSimple() { Name = latestName, Id = versionId, Description = image.Description });
+                    suggestedImages.Add(new GeneralResourceClassSimple() { Name = latestName, Id = versionId, Description = image.Description });
                     latestVersion = versionId;
                 }
-                oResult.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
+                suggestedImages.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
             }
         }
         // VM ids are matched case-insensitively here, so all VM-sourced entries are listed after
         // gallery entries.
         foreach (var image in existingImages.Where(n => n.Id.IndexOf("/providers/microsoft.compute/virtualmachines/", StringComparison.CurrentCultureIgnoreCase) > -1).ToList())
         {
-            oResult.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
+            suggestedImages.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
         }
         foreach (var image in existingImages.Where(n => n.Id.IndexOf("/providers/Microsoft.Compute/images/", StringComparison.CurrentCultureIgnoreCase) > -1))
         {
-            oResult.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
+            suggestedImages.Add(new GeneralResourceClassSimple() { Name = image.Name, Id = image.Id, Description = image.Description });
         }
 
-        return oResult;
+        return suggestedImages;
 
     }
     [HttpGet]
     [Route("scenes/{id}/rolloutResources/subscriptions/{subscriptionId}/locations/{location}")]
     public async Task<ViewRolloutResources?> RolloutResourcesWithExtendedLocation([FromRoute] Guid id, [FromRoute] string subscriptionId, [FromRoute] string location)
     {
-        var authenticationHelper = await Portal.Models.WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-        var sceneAccessRole = await authenticationHelper.GetAccessRoleBySceneIdAsync(id);
+        var userWeb = await Portal.Models.WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
+        var sceneAccessRole = await userWeb.GetAccessRoleBySceneIdAsync(id);
         // Access is checked against the scene, not a host pool; the scene id is forwarded
         // unchanged.
         if (sceneAccessRole < HydraShared.Entities.RoleBasedAccessRole.Contributor)
@@ -142,7 +141,6 @@ public partial class DataController : ControllerBase
         }
 
         // An empty final argument is passed for the extended variant of the shared lookup.
-        var resources = await RolloutResources(id, subscriptionId, location, "");
-        return (resources);
+        return await RolloutResources(id, subscriptionId, location, "");
     }
 }

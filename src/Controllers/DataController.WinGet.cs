@@ -35,8 +35,7 @@ namespace Portal.Controllers
                 return null;
             }
 
-            var winGetList = await Winget.GetWinGetPackages();
-            return winGetList;
+            return await Winget.GetWinGetPackages();
         }
     }
 }

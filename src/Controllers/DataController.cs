@@ -102,7 +102,7 @@ namespace Portal.Controllers
 
         [HttpGet]
         [Route("wingetpackages")]
-        public async Task<IEnumerable<Winget.WinGetAppType.App>> Wngetpackages()
+        public async Task<IEnumerable<Winget.WinGetAppType.App>> WinGetPackages()
         {
             return await Winget.GetWinGetPackages();
         }
@@ -154,7 +154,6 @@ namespace Portal.Controllers
 
             if (_notificationsMessageHandler.HostsConnected())
             {
-                var timestampStarted = DateTime.UtcNow;
                 var data = new Websockets.Communication() { Type = Websockets.CommunicationType.InfrastructureInformation };
                 List<Task<Websockets.Result>> tasks = new List<Task<Websockets.Result>>();
 
@@ -162,8 +161,7 @@ namespace Portal.Controllers
                 {
                     tasks.Add(_notificationsMessageHandler.RequestAnswerAsync(hp.VmResourceId, data));
                 }
-                Task[] alltasks = tasks.ToArray();
-                Task.WaitAll(alltasks);
+                Task.WaitAll(tasks.ToArray());
                 for (int i = 0; i < tasks.Count; i++)
                 {
                     if (tasks[i].IsCompleted && tasks[i].Result.Success)
@@ -187,7 +185,7 @@ namespace Portal.Controllers
         [HttpGet("checkPrincipals")]
         public async Task<string> CheckPrincipals()
         {
-            List<string> ouput;
+            List<string> output;
             var ci = System.Globalization.CultureInfo.CurrentCulture;
             var user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
             if (!user.IsFullAdmin)
@@ -197,13 +195,13 @@ namespace Portal.Controllers
             try
             {
 
-                ouput = await new AzureOps(ci.TwoLetterISOLanguageName, ci.TextInfo.ListSeparator, Request.Host.Host).CheckAzurePermissionsAreCompleteAndAssigned();
+                output = await new AzureOps(ci.TwoLetterISOLanguageName, ci.TextInfo.ListSeparator, Request.Host.Host).CheckAzurePermissionsAreCompleteAndAssigned();
             }
             catch (Exception e)
             {
-                ouput = new List<string> { "Error: While verifying the principals an error occurred: " + e.Message + "", "InvalidPrincipals" };
+                output = new List<string> { "Error: While verifying the principals an error occurred: " + e.Message + "", "InvalidPrincipals" };
             }
-            return JsonConvert.SerializeObject(ouput);
+            return JsonConvert.SerializeObject(output);
         }
 
         [HttpGet("checkSecurity")]
@@ -333,13 +331,13 @@ namespace Portal.Controllers
                 HttpContext.Response.StatusCode = 401;
                 return default;
             }
-            var myApp = new HydraShared.Entities.WorkerEngineEntity()
+            var workerEngine = new HydraShared.Entities.WorkerEngineEntity()
             {
                 Id = Guid.Empty,
                 AssignedUser = user.Upn,
                 PartitionKey = HydraShared.Entities.WorkerEngineEntity.StaticPartitionKey
             };
-            await HydraShared.Entities.Repository.WorkerEngineSetOrUpdateAsync(myApp);
+            await HydraShared.Entities.Repository.WorkerEngineSetOrUpdateAsync(workerEngine);
             return true;
         }
 
@@ -352,14 +350,13 @@ namespace Portal.Controllers
                 HttpContext.Response.StatusCode = 401;
                 return default;
             }
-            var myApp = new HydraShared.Entities.WorkerEngineEntity()
+            var workerEngine = new HydraShared.Entities.WorkerEngineEntity()
             {
                 Id = Guid.Empty,
                 AssignedUser = user.Upn,
                 PartitionKey = HydraShared.Entities.WorkerEngineEntity.StaticPartitionKey
             };
-            var task = await HydraShared.Entities.Repository.WorkerEngineSetOrUpdateAsync(myApp);
-            if (!task)
+            if (!await HydraShared.Entities.Repository.WorkerEngineSetOrUpdateAsync(workerEngine))
             {
                 HttpContext.Response.StatusCode = 424;
                 return default;
@@ -475,8 +472,7 @@ namespace Portal.Controllers
         [HttpGet("user")]
         public async Task<WebAuthenticationHelper.UserWeb> GetCurrentUser()
         {
-            var user = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
-            return user;
+            return await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
         }
 
         [HttpGet("systemnotifications/00000000-0000-0000-0000-000000000000/active")]
@@ -570,8 +566,8 @@ namespace Portal.Controllers
                     var usr = await WebAuthenticationHelper.GetCurrentUserAsync(_httpContext, _graphServiceClient);
                     systemState.Message = string.Format("Updated by: {0}, {1}", usr.Upn, DateTime.UtcNow);
                     HttpContext.Response.StatusCode = (await Repository.SystemStateSetOrUpdateAsync(systemState))
-                         ? HttpContext.Response.StatusCode = 202
-                         : HttpContext.Response.StatusCode = 400;
+                         ? 202
+                         : 400;
                     return null;
                 }
                 if (systemState.Id == SystemStateType.GlobalConfig)
@@ -582,8 +578,8 @@ namespace Portal.Controllers
                         return null;
                     }
                     HttpContext.Response.StatusCode = (await Repository.SystemStateSetOrUpdateAsync(systemState))
-                         ? HttpContext.Response.StatusCode = 202
-                         : HttpContext.Response.StatusCode = 400;
+                         ? 202
+                         : 400;
                     return null;
                 }
                 HttpContext.Response.StatusCode = 400;

@@ -66,7 +66,7 @@ namespace Portal.Controllers
 
             var currentUser = await _graphServiceClient.Me.GetAsync();
             var currentOrganization = await _graphServiceClient.Organization.GetAsync();
-            var gro = await _graphServiceClient.Me.MemberOf.GetAsync();
+            var memberOf = await _graphServiceClient.Me.MemberOf.GetAsync();
             var organization = "";
             var iterator = PageIterator<Microsoft.Graph.Models.Organization,Microsoft.Graph.Models.OrganizationCollectionResponse>.CreatePageIterator(_graphServiceClient, currentOrganization,
                         (organizationItem) =>
@@ -90,7 +90,7 @@ namespace Portal.Controllers
                 $"{Newtonsoft.Json.JsonConvert.SerializeObject(currentOrganization, Formatting.Indented)}\n" +
                 $"-------------------------------------------------------------------------------------\n" +
                 $"Graph organization object (un-paged):\n" +
-                $"{Newtonsoft.Json.JsonConvert.SerializeObject(gro, Formatting.Indented)}\n" +
+                $"{Newtonsoft.Json.JsonConvert.SerializeObject(memberOf, Formatting.Indented)}\n" +
                 $"-------------------------------------------------------------------------------------\n" +
                 $"Endpoint AAD instance: {_configuration["AzureAd:Instance"]}:\n" +
                 $"Endpoint Graph instance: {_configuration["DownstreamApi:BaseUrl"]}:\n" +

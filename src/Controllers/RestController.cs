@@ -37,15 +37,13 @@ public class RestController : ControllerBase
     [HttpGet("scripts")]
     public async Task<IEnumerable<Script>> ScriptsGet()
     {
-        var all = await Repository.ScriptsGetShortAsync();
-        return all;
+        return await Repository.ScriptsGetShortAsync();
     }
 
     [HttpGet("scriptcollections")]
     public async Task<IEnumerable<ScriptCollection>> ScriptCollectionsGet()
     {
-        var all = await Repository.ScriptCollectionsGetAsync();
-        return all;
+        return await Repository.ScriptCollectionsGetAsync();
     }
 
     [HttpGet("hostpools/{id}/users/{user}/sessionhosts")]
@@ -66,11 +64,11 @@ public class RestController : ControllerBase
 
         var subscriptionFilter = GetSubscriptionFilter(HttpContext);
         var poolGroupFilter = GetPoolGroupFilter(HttpContext);
-        var hpTypeFiler = LimitToPoolType(HttpContext);
+        var hpTypeFilter = LimitToPoolType(HttpContext);
         // Host pools are loaded only when a pool type or pool group filter is set. The match
         // helpers read the list only when their own filter is active, so an empty list is enough
         // otherwise.
-        if (hpTypeFiler != 0 || poolGroupFilter.Any())
+        if (hpTypeFilter != 0 || poolGroupFilter.Any())
         {
             hostPools = await Repository.HostPoolEntitiesGetAsync();
         }
@@ -88,12 +86,12 @@ public class RestController : ControllerBase
             var vmInfo = new List<VmShortInfoClass>();
             foreach (var sceneId in involvedScenes)
             {
-                var testScene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == sceneId);
-                var r = new ResourceGraphClass(testScene, _logger, null);
-                await r.GetVmInfo(null);
-                vmInfo.AddRange(r?.VmShortInfo ?? new List<VmShortInfoClass>());
+                var scene = AuthenticationEngine.AuthenticationScenes.FirstOrDefault(n => n.Enabled && n.Id == sceneId);
+                var resourceGraph = new ResourceGraphClass(scene, _logger, null);
+                await resourceGraph.GetVmInfo(null);
+                vmInfo.AddRange(resourceGraph?.VmShortInfo ?? new List<VmShortInfoClass>());
 
-                r = null;
+                resourceGraph = null;
             }
 
             foreach (SessionHostEntity sessionHost in allSessionHosts)
@@ -160,13 +158,13 @@ public class RestController : ControllerBase
     /// balancer type is Persistent or Automatic pass; with 2 ("pooled") every other type passes. A
     /// pool missing from the list, or a resource that fails to deserialize, is rejected.
     /// </summary>
-    private static bool HostPoolTypeFilterMatch(int hpTypeFiler, List<HostPoolEntity> hostPools, Guid hostPoolId)
+    private static bool HostPoolTypeFilterMatch(int hpTypeFilter, List<HostPoolEntity> hostPools, Guid hostPoolId)
     {
-        var toDo = true;
+        var matches = true;
 
         try
         {
-            if (hpTypeFiler != 0)
+            if (hpTypeFilter != 0)
             {
 
                 var hp = hostPools.FirstOrDefault(n => n.Id == hostPoolId);
@@ -174,12 +172,12 @@ public class RestController : ControllerBase
                 {
                     var hpConfig = JsonConvert.DeserializeObject<HostPool>(hp.Resource);
 
-                    if (hpTypeFiler == 1 && hpConfig.Properties.LoadBalancerType != SessionHostLoadBalancingAlgorithm.Persistent && hpConfig.Properties.LoadBalancerType != SessionHostLoadBalancingAlgorithm.Automatic)
+                    if (hpTypeFilter == 1 && hpConfig.Properties.LoadBalancerType != SessionHostLoadBalancingAlgorithm.Persistent && hpConfig.Properties.LoadBalancerType != SessionHostLoadBalancingAlgorithm.Automatic)
                     {
                         // only persistent hostpool wanted   // and filter do not match
                         return false;
                     }
-                    if (hpTypeFiler == 2 && (hpConfig.Properties.LoadBalancerType == SessionHostLoadBalancingAlgorithm.Persistent || hpConfig.Properties.LoadBalancerType == SessionHostLoadBalancingAlgorithm.Automatic))
+                    if (hpTypeFilter == 2 && (hpConfig.Properties.LoadBalancerType == SessionHostLoadBalancingAlgorithm.Persistent || hpConfig.Properties.LoadBalancerType == SessionHostLoadBalancingAlgorithm.Automatic))
                     {
                         // only pooled hostpool wanted // and filter do not match
                         return false;
@@ -198,7 +196,7 @@ public class RestController : ControllerBase
             return false;
         }
 
-        return toDo;
+        return matches;
 
     }
 
@@ -209,7 +207,7 @@ public class RestController : ControllerBase
     /// </summary>
     private static bool PoolGroupFilterMatch(List<string> poolGroupFilter, List<HostPoolEntity> hostPools, Guid hostPoolId)
     {
-        var toDo = true;
+        var matches = true;
         try
         {
             if (poolGroupFilter.Any())
@@ -224,13 +222,13 @@ public class RestController : ControllerBase
                         if (hpPoolGroup != null)
                         {
                             // per default the filter do not match
-                            toDo = false;
+                            matches = false;
 
                             foreach (string poolGroup in poolGroupFilter)
                             {
                                 if (string.Equals(hpPoolGroup, poolGroup, StringComparison.CurrentCultureIgnoreCase))
                                 {
-                                    toDo = true;
+                                    matches = true;
                                 }
                             }
                         }
@@ -253,7 +251,7 @@ public class RestController : ControllerBase
         {
             return false;
         }
-        return toDo;
+        return matches;
     }
 
     /// <summary>
@@ -263,7 +261,7 @@ public class RestController : ControllerBase
     /// </summary>
     private static bool SubscriptionFilterMatch(List<Guid> subscriptionFilter, string resourceId)
     {
-        var toDo = true;
+        var matches = true;
         try
         {
             if (subscriptionFilter.Any())
@@ -290,7 +288,7 @@ public class RestController : ControllerBase
         {
             return false;
         }
-        return toDo;
+        return matches;
     }
 
     /// <summary>
@@ -304,15 +302,15 @@ public class RestController : ControllerBase
         List<HostPoolEntity> hostPools = new();
         var subscriptionFilter = GetSubscriptionFilter(HttpContext);
         var poolGroupFilter = GetPoolGroupFilter(HttpContext);
-        var hpTypeFiler = LimitToPoolType(HttpContext);
-        if (hpTypeFiler != 0 || poolGroupFilter.Any())
+        var hpTypeFilter = LimitToPoolType(HttpContext);
+        if (hpTypeFilter != 0 || poolGroupFilter.Any())
         {
             hostPools = await Repository.HostPoolEntitiesGetAsync();
         }
         // A host hidden by any header filter gets the same 404 as a missing host, so callers
         // cannot tell the two apart.
         if (await Repository.SessionHostEntityGetAsync(id, null) is { } sh && SubscriptionFilterMatch(subscriptionFilter, sh.VmResourceId)
-                                                                           && HostPoolTypeFilterMatch(hpTypeFiler, hostPools, sh.HostPoolId)
+                                                                           && HostPoolTypeFilterMatch(hpTypeFilter, hostPools, sh.HostPoolId)
                                                                            && PoolGroupFilterMatch(poolGroupFilter, hostPools, sh.HostPoolId))
         {
 
@@ -356,14 +354,14 @@ public class RestController : ControllerBase
         List<HostPoolEntity> hostPools = new();
         var subscriptionFilter = GetSubscriptionFilter(HttpContext);
         var poolGroupFilter = GetPoolGroupFilter(HttpContext);
-        var hpTypeFiler = LimitToPoolType(HttpContext);
-        if (hpTypeFiler != 0 || poolGroupFilter.Any())
+        var hpTypeFilter = LimitToPoolType(HttpContext);
+        if (hpTypeFilter != 0 || poolGroupFilter.Any())
         {
             hostPools = await Repository.HostPoolEntitiesGetAsync();
         }
 
         if (await Repository.SessionHostEntityGetAsync(id, null) is { } sh && SubscriptionFilterMatch(subscriptionFilter, sh.VmResourceId)
-                                                                           && HostPoolTypeFilterMatch(hpTypeFiler, hostPools, sh.HostPoolId)
+                                                                           && HostPoolTypeFilterMatch(hpTypeFilter, hostPools, sh.HostPoolId)
                                                                            && PoolGroupFilterMatch(poolGroupFilter, hostPools, sh.HostPoolId))
         {
 
@@ -532,10 +530,10 @@ public class RestController : ControllerBase
 
         try
         {
-            var subs = (string)context.Request.Headers["LimitToPoolGroups"];
-            if (!string.IsNullOrEmpty(subs))
+            var poolGroups = (string)context.Request.Headers["LimitToPoolGroups"];
+            if (!string.IsNullOrEmpty(poolGroups))
             {
-                foreach (string s in subs.Replace(" ", "").Split(","))
+                foreach (string s in poolGroups.Replace(" ", "").Split(","))
                 {
                     returnValue.Add(s);
                 }
@@ -560,12 +558,12 @@ public class RestController : ControllerBase
 
         try
         {
-            var subs = (string)context.Request.Headers["LimitToPoolType"];
-            if (!string.IsNullOrEmpty(subs))
+            var poolType = (string)context.Request.Headers["LimitToPoolType"];
+            if (!string.IsNullOrEmpty(poolType))
             {
 
-                if (string.Equals(subs, "personal", StringComparison.CurrentCultureIgnoreCase)) return 1;
-                if (string.Equals(subs, "pooled", StringComparison.CurrentCultureIgnoreCase)) return 2;
+                if (string.Equals(poolType, "personal", StringComparison.CurrentCultureIgnoreCase)) return 1;
+                if (string.Equals(poolType, "pooled", StringComparison.CurrentCultureIgnoreCase)) return 2;
 
             }
         }

@@ -28,10 +28,10 @@ namespace Portal.Models
             var socket = new ScriptSocket();
             scripts.TryRemove(identifier, out socket);
 
-            var r = socket?.Script;
+            var script = socket?.Script;
 
             CleanUp();
-            return r;
+            return script;
         }
 
         public static string SetScript(string script)
@@ -57,11 +57,11 @@ namespace Portal.Models
             try
             {
                 // Removing while enumerating a ConcurrentDictionary does not throw.
-                foreach (var t in scripts)
+                foreach (var entry in scripts)
                 {
-                    if (t.Value.TimeStamp < DateTime.UtcNow.AddSeconds(-30))
+                    if (entry.Value.TimeStamp < DateTime.UtcNow.AddSeconds(-30))
                     {
-                        scripts.TryRemove(t.Key, out var d);
+                        scripts.TryRemove(entry.Key, out _);
                     }
                 }
             }

@@ -23,9 +23,7 @@ namespace Portal.Models
 
 			try
 			{
-				var valueFromSession = JsonConvert.DeserializeObject<T>(value);
-
-				return valueFromSession;
+				return JsonConvert.DeserializeObject<T>(value);
 			}
 			catch (Exception ex)
 			{

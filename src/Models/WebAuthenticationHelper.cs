@@ -36,24 +36,24 @@ namespace Portal.Models
             // Each comma-separated entry that parses as a GUID is an admin group. Any other entry
             // containing "@" is an admin UPN, and everything else is dropped. User entries are
             // kept exactly as written.
-            string[] localadmins = localAdmins?.Split(new char[] { ',' });
+            string[] adminEntries = localAdmins?.Split(new char[] { ',' });
 
-            if (localadmins != null)
+            if (adminEntries != null)
             {
-                foreach (string user in localadmins)
+                foreach (string entry in adminEntries)
                 {
-                    Guid temp = Guid.Empty;
-                    Guid.TryParse(user, out temp);
-                    if (temp == Guid.Empty)
+                    Guid groupId = Guid.Empty;
+                    Guid.TryParse(entry, out groupId);
+                    if (groupId == Guid.Empty)
                     {
-                        if (user.Contains("@"))
+                        if (entry.Contains("@"))
                         {
-                            LocalAdministratorUsers.Add(user);
+                            LocalAdministratorUsers.Add(entry);
                         }
                     }
                     else
                     {
-                        LocalAdministratorsGroups.Add(temp);
+                        LocalAdministratorsGroups.Add(groupId);
                     }
                 }
             }
@@ -71,8 +71,7 @@ namespace Portal.Models
 
         public static async Task<UserWeb> GetCurrentUserAsync(IHttpContextAccessor ctx, GraphServiceClient graphServiceClient)
         {
-            var currentUser = await GetCurrentUserAsync(ctx.HttpContext, graphServiceClient);
-            return currentUser;
+            return await GetCurrentUserAsync(ctx.HttpContext, graphServiceClient);
         }
 
         public static async Task<UserWeb> GetCurrentUserAsync(HttpContext httpContext, GraphServiceClient graphServiceClient)
