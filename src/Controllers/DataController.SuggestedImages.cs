@@ -48,7 +48,6 @@ public partial class DataController : ControllerBase
             return null;
         }
         var currentConfig = await Repository.HostPoolsOverviewWithConfigurationGetAsync(id);
-        var isHci = false;
         // Any missing link in the configuration chain yields null, which is answered with 404
         // below.
         var imageResourceId = currentConfig?.Configuration?.RolloutConfiguration?.ImageResourceId;
@@ -61,7 +60,7 @@ public partial class DataController : ControllerBase
 
         // A subnet under the Azure Stack HCI provider short-circuits with an empty body and status
         // 200, unlike the 404 for a missing image source.
-        isHci = (currentConfig?.Configuration?.RolloutConfiguration?.SubNetResourceId ?? "").Contains("/providers/microsoft.azurestackhci/", StringComparison.InvariantCultureIgnoreCase);
+        var isHci = (currentConfig?.Configuration?.RolloutConfiguration?.SubNetResourceId ?? "").Contains("/providers/microsoft.azurestackhci/", StringComparison.InvariantCultureIgnoreCase);
         if (isHci)
         {
             return null;
